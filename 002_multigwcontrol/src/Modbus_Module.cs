@@ -421,7 +421,7 @@ namespace multi_gw_control
         /// Every access goes through mut, so only one Modbus request is in flight per gateway at a
         /// time. Returns null on failure, with no exception raised.
         /// </summary>
-        public ushort[] MB_read(ushort addr, ushort n_regs, bool encrypt, byte[] mac, byte slaveId)
+        public ushort[] MB_read(ushort addr, ushort n_regs, bool encrypt = false, byte[] mac = null, byte slaveId = 1)
         {
 
             ushort[] rcv_buff = null;
@@ -480,7 +480,7 @@ namespace multi_gw_control
         /// Returns null on success. Otherwise it returns a text naming the address, register count
         /// and error, after one reconnect and retry have also failed.
         /// </summary>
-        public string MB_write(ushort addr, ushort[] buff, bool encrypt, byte[] mac, byte slaveId)
+        public string MB_write(ushort addr, ushort[] buff, bool encrypt = false, byte[] mac = null, byte slaveId = 1)
         {
 
             string exceptionStr = null;

@@ -139,7 +139,7 @@ namespace multi_gw_control
 
                     // Appending to a null string yields the appended text, so ret_str collects
                     // only the messages these helpers return.
-                    ret_str += it.Update_GWS_list_file(ip);
+                    ret_str += it.Update_GWS_list_file(ip, null);
                     ret_str += it.Save_GW_NVM();
                     ret_str += it.Execute_SSH_command("systemctl restart calrirel-gateway.service", true);
                 }

@@ -123,7 +123,7 @@ namespace multi_gw_control
                                 break;
 
                             case 0x6000:
-                                ssx.checksum = ((UInt32)(cbMAC[1] & 0xFF) << 16) | cbMAC[0];
+                                ssx.checksum = (int)(((UInt32)(cbMAC[1] & 0xFF) << 16) | cbMAC[0]);
                                 // Version word packs major in the top 6 bits, minor in the next 4
                                 // and patch in the low 6; e.g. 0x0843 gives 2.1.3.
                                 ssx.version = (cbMAC[4] >> 10).ToString() + '.' + ((cbMAC[4] & 0x3FF) >> 6).ToString() + '.' + (cbMAC[4] & 0x3F).ToString();

@@ -451,12 +451,12 @@ namespace RegisterProcess
                             BitConverter.GetBytes(reg[nReg++]).CopyTo(arr, 2);
 
                         if (el.nValue is StructBits)
-                            (el.nValue as StructBits).bval = BitConverter.ToUInt32(arr, 0);
+                            (el.nValue as StructBits).bval = (n == 0) ? (object)BitConverter.ToUInt16(arr, 0) : BitConverter.ToUInt32(arr, 0);
                         else
                             el.nValue = new BitArray(arr);
 
                         if (el.Value != null)
-                            el.Value = BitConverter.ToUInt32(arr, 0).ToString(el.strFormat, nfi);
+                            el.Value = (n == 0 ? BitConverter.ToUInt16(arr, 0) : BitConverter.ToUInt32(arr, 0)).ToString(el.strFormat, nfi);
                     }
                     else
                         return;

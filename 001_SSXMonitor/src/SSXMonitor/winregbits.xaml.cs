@@ -236,7 +236,7 @@ namespace SSXMonitor
                 uint tmp = uint.Parse(txBox_BitsValue.Text, System.Globalization.NumberStyles.AllowHexSpecifier);
                 if (BitDesCpy != null)
                 {
-                    BitDesCpy.bval = tmp;
+                    BitDesCpy.bval = (BitDesCpy.bval is uint) ? (object)tmp : (ushort)tmp;
                     UpdateStructBits(BitDesCpy);
                 }
             }
