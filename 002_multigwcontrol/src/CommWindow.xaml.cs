@@ -73,6 +73,7 @@ namespace multi_gw_control
             // 255 bytes is the fixed capacity; responseLen is the count of bytes that are valid in
             // it.
             buffResponse = new byte[255];
+            list_GWs.ItemsSource = MainWindow.main.GwLinkedList;
 
             SelectedItemsBinder selectionBinder = new SelectedItemsBinder(list_GWs, this.list_GWs.SelectedItems);
             selectionBinder.Bind();
@@ -94,7 +95,17 @@ namespace multi_gw_control
         }
         private void Add_Item_Click(object sender, RoutedEventArgs e)
         {
-
+            // The box takes one list line, "ip user pass", checked as the Load handlers do.
+            List<string> l = tBox_ip_addr.Text.Split(' ').ToList();
+            if (l.Count == 3)
+            {
+                GWitem gw = new GWitem(l[0], l[1], l[2], MainWindow.main.GwLinkedList.Count + 1, null);
+                MainWindow.main.GwLinkedList.Add(gw);
+            }
+            else
+            {
+                MainWindow.main.addToLog("Fail to get info form line: " + tBox_ip_addr.Text, Brushes.Red);
+            }
         }
         private void Load_Click(object sender, RoutedEventArgs e)
         {
@@ -165,9 +176,9 @@ namespace multi_gw_control
                 {
                     foreach (GWitem GW in MainWindow.main.GwLinkedList)
                     {
-                        // One address is written per line, with "\n" endings, which ReadLine
-                        // accepts when the file is read back.
-                        writer.Write(GW.Ip_addr_value + "\n");
+                        // One gateway is written per line as "ip user pass", with "\n" endings,
+                        // which ReadLine accepts when the file is read back.
+                        writer.Write(GW.ip_addr + " " + GW.user + " " + GW.pass + "\n");
                     }
                 }
             }

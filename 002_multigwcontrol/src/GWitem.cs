@@ -781,7 +781,7 @@ namespace multi_gw_control
 				// Relies on cbLinkedList holding at least Nslv entries in slave order. Each slave
 				// is addressed by its own id as the Modbus unit id, and the entry is updated in
 				// place.
-				r = this.MB_op.MB_read(57621, 38, false, null, (byte)cbLinkedList[i].id);
+				r = this.MB_op.MB_read(57621, 39, false, null, (byte)cbLinkedList[i].id);
 				if (r != null)
 				{
 					cb = cbLinkedList[i];
