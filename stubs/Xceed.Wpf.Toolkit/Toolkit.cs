@@ -16,10 +16,10 @@ namespace Xceed.Wpf.Toolkit
     public class DateTimePicker : UserControl
     {
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(DateTime?), typeof(DateTimePicker),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged));
+            new PropertyMetadata(null, OnValueChanged));
 
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(DateTimePicker),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTextChanged));
+            new PropertyMetadata(null, OnTextChanged));
 
         private readonly TextBox box = new TextBox();
 
