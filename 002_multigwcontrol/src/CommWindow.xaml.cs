@@ -179,6 +179,7 @@ namespace multi_gw_control
                         // One gateway is written per line as "ip user pass", with "\n" endings,
                         // which ReadLine accepts when the file is read back.
                         writer.Write(GW.ip_addr + " " + GW.user + " " + GW.pass + "\n");
+                        GW.GWs_list_file = targetDirectory;
                     }
                 }
             }

@@ -599,10 +599,10 @@ namespace multi_gw_control
 				{
 					sftpClient.Connect();
 
-					var localFilename = System.AppDomain.CurrentDomain.BaseDirectory + "GWs_service\\webdom-gateway.service";
+					var localFilename = System.AppDomain.CurrentDomain.BaseDirectory + "GWs_service\\calrirel-gateway.service";
 
 					// Copy file to services folder
-					sshTargetDir = "/etc/systemd/system/webdom-gateway.service";
+					sshTargetDir = "/etc/systemd/system/calrirel-gateway.service";
 					using (FileStream fs1 = File.OpenRead(localFilename))
 						sftpClient.UploadFile(fs1, sshTargetDir);
 

@@ -338,6 +338,7 @@ namespace multi_gw_control
                     foreach (GWitem gw_item in main.GwLinkedList)
                     {
                         file_content.Write(gw_item.ip_addr + " " + gw_item.user + " " + gw_item.pass + "\n");
+                        gw_item.GWs_list_file = aux;
                     }
                 }
             }
