@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using ModbusDevice;
@@ -102,6 +104,29 @@ namespace Tests.Gw
 
             Assert.Equal(new byte[] { 0x81, 0x70, 0x6F, 0x5E, 0x4D, 0x3C, 0x2B, 0x1A }, mac);
             Assert.Throws<InvalidOperationException>(() => Utils.ConvertToByteArray("1G", 0));
+            Assert.Equal(new byte[] { 0x23, 0x01 }, Utils.ConvertToByteArray("123", 0));
+        }
+    }
+
+    public class HldRegistersTests
+    {
+        [Fact]
+        public void Bit_fields_keep_their_width_and_take_all_their_registers()
+        {
+            StructBits narrow = new StructBits { bval = (ushort)0 };
+            HldRegisters block = new HldRegisters("bits", 0, new List<MbusReg> {
+                new MbusReg("narrow", narrow, "", "X4", ""), new MbusReg("b16", new BitArray(16), "", "X4", ""),
+                new MbusReg("b64", new BitArray(64), "", "", ""), new MbusReg("after", (ushort)0, "", "", "") });
+            Assert.Equal(7, block.GetNumberModbusReg());
+
+            block.SaveRegisters(new ushort[] { 0x00F0, 0x1234, 1, 2, 3, 4, 9 });
+
+            Assert.Equal((ushort)0x00F0, ((StructBits)block.GetVarByName("narrow")).bval);
+            Assert.Equal("1234", block.RegList[1].Value);
+            byte[] b64 = new byte[8];
+            ((BitArray)block.GetVarByName("b64")).CopyTo(b64, 0);
+            Assert.Equal(new byte[] { 1, 0, 2, 0, 3, 0, 4, 0 }, b64);
+            Assert.Equal((ushort)9, block.GetVarByName("after"));
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
@@ -154,6 +155,46 @@ namespace Tests
             Assert.Equal("12345678", bits.RegList[1].Value);
             bits.LoadRegisters();
             Assert.Equal(new ushort[] { 0x00F0, 0x5678, 0x1234 }, bits.mbReg);
+        }
+
+        [Fact]
+        public void Wide_BitArray_and_unset_StructBits_take_their_registers()
+        {
+            StructBits unset = new StructBits();
+            HldRegisters bits = new HldRegisters("bits", 0, new List<MbusReg> {
+                new MbusReg("b64", new BitArray(64), "", "", ""), new MbusReg("unset", unset, "", "X4", ""),
+                new MbusReg("after", (ushort)7, "", "", "") });
+            Assert.Equal(6, bits.GetNumberModbusReg());
+
+            bits.LoadRegisters();
+            Assert.Equal(new ushort[] { 0, 0, 0, 0, 0, 7 }, bits.mbReg);
+
+            bits.SaveRegisters(new ushort[] { 1, 2, 3, 4, 0x00F0, 5 });
+            byte[] b64 = new byte[8];
+            ((BitArray)bits.GetVarByName("b64")).CopyTo(b64, 0);
+            Assert.Equal(new byte[] { 1, 0, 2, 0, 3, 0, 4, 0 }, b64);
+            Assert.Equal((ushort)0x00F0, unset.bval);
+            Assert.Equal((ushort)5, bits.GetVarByName("after"));
+        }
+
+        [Fact]
+        public void Lone_byte_takes_a_register_of_its_own()
+        {
+            HldRegisters mixed = new HldRegisters("mixed", 0, new List<MbusReg> {
+                new MbusReg("b1", (byte)0x11, "", "", ""), new MbusReg("w", (ushort)0x2222, "", "", ""),
+                new MbusReg("lo", (byte)0x34, "", "", ""), new MbusReg("hi", (byte)0x12, "", "", ""),
+                new MbusReg("last", (byte)0x55, "", "", "") });
+            Assert.Equal(4, mixed.GetNumberModbusReg());
+
+            mixed.LoadRegisters();
+            Assert.Equal(new ushort[] { 0x0011, 0x2222, 0x1234, 0x0055 }, mixed.mbReg);
+
+            mixed.SaveRegisters(new ushort[] { 0x0066, 0x7777, 0xABCD, 0x0088 });
+            Assert.Equal((byte)0x66, mixed.GetVarByName("b1"));
+            Assert.Equal((ushort)0x7777, mixed.GetVarByName("w"));
+            Assert.Equal((byte)0xCD, mixed.GetVarByName("lo"));
+            Assert.Equal((byte)0xAB, mixed.GetVarByName("hi"));
+            Assert.Equal((byte)0x88, mixed.GetVarByName("last"));
         }
     }
 }

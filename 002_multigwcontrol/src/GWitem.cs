@@ -440,18 +440,17 @@ namespace multi_gw_control
 		// Wait for a change in lora_updating read from modbus
 		public void wait_lora_updating()
 		{
-			// Forces the flag to 1 so the loop runs at least once; it only exits after a status
-			// read returns lora_updating other than 1. A failed read leaves it at 1, so the loop
-			// never ends while the gateway is unreachable.
+			// Forces the flag to 1 so the loop runs at least once; it exits after a status read
+			// returns lora_updating other than 1, or when a status read fails, leaving it at 1.
 			this.gwStatus.lora_updating = 1;
 			while (this.gwStatus.lora_updating == 1)
 			{
 				System.Threading.Thread.Sleep(500);
 				SLVledColor = Brushes.Orange;
 				System.Threading.Thread.Sleep(500);
-				// The error string from getGWstatus is dropped here; only the refreshed
-				// lora_updating value is used.
-				this.getGWstatus();
+				// A failed read ends the wait, since the gateway can no longer report a change.
+				if (this.getGWstatus() != null)
+					break;
 			}
 		}
 
@@ -649,7 +648,7 @@ namespace multi_gw_control
 					if (ssh_res.Error != null)
 					{
 						if(ssh_res.Error !="")
-							return user + "@" + ip_addr + " > " + s_cmd + " : " + ssh_res.Error;
+							return usr + "@" + ip_addr + " > " + s_cmd + " : " + ssh_res.Error;
 					}
 
 					// Only this exact command string updates Mode, from whether "beagle" appears
@@ -876,9 +875,15 @@ namespace multi_gw_control
 						{
 						}
 
-						//Rename beagle_gateaway => beagle_gateaway.backup
-						sftpClient.RenameFile("/home/debian/workspace/beagle_gateaway",
-												"/home/debian/workspace/beagle_gateaway.backup");
+						//Rename beagle_gateaway => beagle_gateaway.backup; on the first install there is none
+						try
+						{
+							sftpClient.RenameFile("/home/debian/workspace/beagle_gateaway",
+													"/home/debian/workspace/beagle_gateaway.backup");
+						}
+						catch (SftpPathNotFoundException)
+						{
+						}
 
 						// Install new firmware
 						sftpClient.UploadFile(fs, uploadfile);

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System;
+using System.Linq;
 namespace multi_gw_control
 {
   /// <summary>
@@ -382,9 +383,9 @@ namespace multi_gw_control
       set
       {
         command_value = value;
-        // The text is read as hex digits. Odd lengths get a leading "0" so the digits pair into
-        // bytes. A null string throws here.
-        if ((command_value.Length % 2) != 0) { command_value = command_value.Insert(0, "0"); }
+        // The text is read as hex digits. An odd count of hex digits gets a leading "0" so the
+        // digits pair into bytes. A null string throws here.
+        if ((command_value.Count(Uri.IsHexDigit) % 2) != 0) { command_value = command_value.Insert(0, "0"); }
         byte[] aux = new byte[255];
         char[] chars = command_value.ToCharArray();
         int i = 0;
@@ -443,7 +444,7 @@ namespace multi_gw_control
         value_value = value;
         // Same hex parsing as command, but into a 256-digit buffer. More than 256 kept digits
         // throw.
-        if ((value_value.Length % 2) != 0) { value_value = value_value.Insert(0, "0"); }
+        if ((value_value.Count(Uri.IsHexDigit) % 2) != 0) { value_value = value_value.Insert(0, "0"); }
         byte[] aux = new byte[256];
         char[] chars = value_value.ToCharArray();
         int i = 0;

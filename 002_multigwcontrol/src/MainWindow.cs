@@ -110,7 +110,8 @@ namespace multi_gw_control
         /// </summary>
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
-            foreach (GWitem item in GwLinkedList)
+            // The list is copied on the UI thread, which is the one that changes it.
+            foreach (GWitem item in Dispatcher.Invoke(() => GwLinkedList.ToList()))
             {
                 item.MB_op.MB_read(0x100, 1, false);
                 Thread.Sleep(500);
@@ -1271,7 +1272,7 @@ namespace multi_gw_control
                 enable_buttons(false);
                 GWitem it = gw_in_devices_list;
                 // At least one slave must be selected; only the first is used. With none selected
-                // this throws and the outer catch logs it.
+                // this throws and the outer catch logs it and unlocks the buttons.
                 CBitem slv = (CBitem)listCBs.SelectedItems[0];
 
                 worker.DoWork += new DoWorkEventHandler(
@@ -1320,6 +1321,7 @@ namespace multi_gw_control
                 {
                     return;
                 }
+                enable_buttons(true);
                 addToLog( worker_name + " error: " + e.Message, Brushes.Red);
             }
 
@@ -1853,7 +1855,7 @@ namespace multi_gw_control
 
         private void sv1_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
-            sv1.ScrollToVerticalOffset(sv1.VerticalOffset);
+            sv2.ScrollToVerticalOffset(sv1.VerticalOffset);
         }
 
         private void sv2_ScrollChanged(object sender, ScrollChangedEventArgs e)

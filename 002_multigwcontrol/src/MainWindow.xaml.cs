@@ -535,7 +535,8 @@ namespace multi_gw_control
 
                 if (isOddLengthString)
                 {
-                    bytes[index++] = FromCharacterToByte(value[idx], idx, 0);
+                    // The leading digit alone is the most significant byte.
+                    bytes[((startLength / 2) + 2 * start_index - 1) - (index++)] = FromCharacterToByte(value[idx], idx, 0);
                     idx++;
                 }
 

@@ -98,8 +98,10 @@ namespace multi_gw_control
             Name = listname;
             StartAddr = address;
             RegList = new List<MbusReg>();
+            // A bit field is copied, so a block and its clone do not share the value that a read
+            // updates in place.
             foreach (MbusReg reg in List)
-                RegList.Add(new MbusReg(reg.name, reg.nValue, reg.Value, reg.strFormat, reg.unit));
+                RegList.Add(new MbusReg(reg.name, reg.nValue is StructBits sb ? new StructBits { bitsname = sb.bitsname, bval = sb.bval, bits = sb.bits } : reg.nValue, reg.Value, reg.strFormat, reg.unit));
             mbReg = new ushort[GetNumberModbusReg()];
 
         }
@@ -110,7 +112,7 @@ namespace multi_gw_control
         /// <summary>
         /// Counts registers by value type: 1 for short or ushort, 2 for int, uint or float, 4 for
         /// long or ulong, Length/16 for a BitArray, and 1 or 2 for a StructBits depending on
-        /// whether bval is ushort or uint. A StructBits with a null bval counts zero.
+        /// whether bval is ushort or uint. A StructBits with a null bval counts one, as ushort 0.
         /// </summary>
         public UInt16 GetNumberModbusReg()
         {
@@ -125,11 +127,8 @@ namespace multi_gw_control
                 else if (i.nValue is StructBits)
                 {
                     StructBits myvar = (StructBits)i.nValue;
-                    if (myvar.bval != null)
-                    {
-                        NMBregs++;
-                        if (myvar.bval is uint) NMBregs++;
-                    }    
+                    NMBregs++;
+                    if (myvar.bval is uint) NMBregs++;
                     
                 }
                 
@@ -203,7 +202,7 @@ namespace multi_gw_control
                 {
                     StructBits myvar = i.nValue as StructBits;
                     if (myvar!.bval is uint) bytes = BitConverter.GetBytes((uint)myvar.bval!);
-                    else bytes = BitConverter.GetBytes((ushort)myvar.bval!);
+                    else bytes = BitConverter.GetBytes(Convert.ToUInt16(myvar.bval));
                 }
 
                 else return;
@@ -344,19 +343,19 @@ namespace multi_gw_control
                         else n_bytes = ((BitArray)i.nValue).Count / 8;
                         bytes = new byte[n_bytes];
                         BitConverter.GetBytes(reg[j++]).CopyTo(bytes, 0);
-                        // For a 2-byte bit field only one word is read. The ToUInt32 calls below,
-                        // however, need 4 bytes.
-                        if ((n_bytes -= 2) != 0)
-                            BitConverter.GetBytes(reg[j++]).CopyTo(bytes, 2);
+                        // One word is read for each two bytes; a 2-byte bit field stays 16-bit.
+                        for (int k = 2; k < bytes.Length; k += 2)
+                            BitConverter.GetBytes(reg[j++]).CopyTo(bytes, k);
+                        n_bytes -= 2;
 
                         if (i.nValue is StructBits)
                         {
-                            ((StructBits)i.nValue!).bval = BitConverter.ToUInt32(bytes, 0);
+                            ((StructBits)i.nValue!).bval = (n_bytes == 0) ? (object)BitConverter.ToUInt16(bytes, 0) : BitConverter.ToUInt32(bytes, 0);
                         }
                         else i.nValue = new BitArray(bytes);
 
                         if (i.Value != null)
-                            i.Value = BitConverter.ToUInt32(bytes, 0).ToString(i.strFormat!, provider);
+                            i.Value = (n_bytes == 0 ? BitConverter.ToUInt16(bytes, 0) : BitConverter.ToUInt32(bytes, 0)).ToString(i.strFormat!, provider);
                     }
                     else
                         return;
@@ -488,9 +487,11 @@ namespace multi_gw_control
                 };
 
                 XmlSerializer xs = new XmlSerializer(typeof(List<HldRegisters>), types);
-                StreamReader stw = new StreamReader(fname);
-                deviceScheme = (List<HldRegisters>)xs.Deserialize(stw);
-                stw.Close();
+                using (StreamReader stw = new StreamReader(fname))
+                {
+                    deviceScheme = (List<HldRegisters>)xs.Deserialize(stw);
+                    stw.Close();
+                }
                 read = (deviceScheme != null);
                 if (read)
                 {
@@ -525,16 +526,18 @@ namespace multi_gw_control
                 typeof(BitsDictionary),
                 };
                 XmlSerializer xs = new XmlSerializer(typeof(List<HldRegisters>), types);
-                StreamWriter stw = new StreamWriter(fname);
-
-                xs.Serialize(stw, deviceScheme);
-                stw.Close();
+                using (StreamWriter stw = new StreamWriter(fname))
+                {
+                    xs.Serialize(stw, deviceScheme);
+                    stw.Close();
+                }
+                read = true;
             }
             catch(Exception ex)
             {
                 throw (ex);
             }
-            // This always returns false, even after a successful write.
+            // True once the file is written; a failure is thrown.
             return read;
         }
     }

@@ -357,8 +357,7 @@ namespace multi_gw_control
 
         }
         /// <summary>
-        /// Always returns true. A write failure is reported only in the string from MB_write, and
-        /// that string is dropped here.
+        /// Returns false when the write fails; the error string from MB_write is dropped here.
         /// </summary>
         public bool SendEraseFile(string file)
         {
@@ -366,14 +365,12 @@ namespace multi_gw_control
             // One register per two characters plus one spare, so a name of even length gets a
             // trailing zero register. For example, "DATA/A.TXT" has 10 characters and gets 6
             // registers, the last being zero.
-            ushort[] Buff = new ushort[(file.Length / 2 + 1)];
+            ushort[] Buff = new ushort[(Encoding.UTF8.GetByteCount(file) / 2 + 1)];
             byte[] aux = Encoding.UTF8.GetBytes(file);
-            // The copy length is the character count, not the byte count. A name containing
-            // multi-byte UTF-8 characters therefore loses its tail bytes.
-            Buffer.BlockCopy(aux, 0, Buff, 0, file.Length);
-            MB_write(MBaddr.ERASE_FILE, Buff, false, null, 0);
+            // The copy length is the UTF-8 byte count, so a multi-byte character is sent whole.
+            Buffer.BlockCopy(aux, 0, Buff, 0, aux.Length);
 
-            return true;
+            return MB_write(MBaddr.ERASE_FILE, Buff, false, null, 0) == null;
 
 
         }
@@ -409,9 +406,9 @@ namespace multi_gw_control
             string path = dir + file;
             byte[] aux;
             string excep;
-            ushort[] Buff = new ushort[(path.Length / 2 + 1)];
+            ushort[] Buff = new ushort[(Encoding.UTF8.GetByteCount(path) / 2 + 1)];
             aux = Encoding.UTF8.GetBytes(path);
-            Buffer.BlockCopy(aux, 0, Buff, 0, path.Length);
+            Buffer.BlockCopy(aux, 0, Buff, 0, aux.Length);
             excep = MB_write(MBaddr.SEND_PATH_FILE, Buff, false, mac, slaveId);
             if (excep != null) excep = "MB_sendPathAndFileName->" + excep;
             return excep;

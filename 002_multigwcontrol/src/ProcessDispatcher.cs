@@ -87,8 +87,8 @@ namespace multi_gw_control
               {
                 result = "Read GW " + it.Id + " READ FAIL!Addr: " + 0x7700;
                 worker.ReportProgress(-1, new LogParams(result, Brushes.Red));
+                it.SLVledColor = Brushes.Red;
               }
-              it.SLVledColor = Brushes.LightGreen;
             }
             // Partial advances once per device, whether the device succeeded or failed, so
             // progress counts devices rather than attempts.

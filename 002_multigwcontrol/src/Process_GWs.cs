@@ -76,10 +76,18 @@ namespace multi_gw_control
                         break;
                     case 0x400:
                         // The clock block is laid out as day, month, year, hour, minute, second.
-                        // The DateTime constructor throws on an out-of-range field, and since
-                        // there is no try here that exception leaves this method.
-                        DateTime dt = new DateTime(reg_values[2], reg_values[1], reg_values[0], reg_values[3], reg_values[4], reg_values[5], 0);
-                        it.DateTime_string = dt.ToString("dd/MM/yy HH:mm:ss");
+                        // An out-of-range field, such as a clock that reads zero, is logged as a
+                        // failure of this gateway.
+                        try
+                        {
+                            DateTime dt = new DateTime(reg_values[2], reg_values[1], reg_values[0], reg_values[3], reg_values[4], reg_values[5], 0);
+                            it.DateTime_string = dt.ToString("dd/MM/yy HH:mm:ss");
+                        }
+                        catch (ArgumentOutOfRangeException ex)
+                        {
+                            ret_str = name + " FAIL. GW: " + it.Id + ". " + ex.Message;
+                            it.GWledColor = resp_color = Brushes.Red;
+                        }
                         break;
                     case 0x106:
                         // Each register holds two octets, low byte first. For example, 0xA8C0

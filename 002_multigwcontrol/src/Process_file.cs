@@ -98,16 +98,16 @@ namespace multi_gw_control
                 if (break_while_flag == true)
                     break;
                 regs = null;
-                // A failed read returns null and is retried with no limit, so a device that keeps
-                // failing holds this worker here.
+                // MB_read has already reconnected and retried once when it returns null, so a
+                // failed read ends the download.
                 while (regs == null && !break_while_flag)
                 {
-                    // On the last pass only the leftover bytes are read, as leftover/2 registers.
-                    // An odd leftover drops its final byte.
+                    // On the last pass only the leftover bytes are read, as (leftover+1)/2
+                    // registers; the pad byte of an odd leftover is not written.
                     if (i == file_size / 200)
                     {
                         if ((file_size-(i*200)) != 0)
-                            regs = it.MB_op.MB_read(8960, (ushort)((file_size-(i*200)) / 2), false, null, 0);
+                            regs = it.MB_op.MB_read(8960, (ushort)((file_size-(i*200) + 1) / 2), false, null, 0);
                         else // we read the file End of File before : (file_size-(i*200)==0) 
                         {
                             tw.Close();
@@ -117,24 +117,30 @@ namespace multi_gw_control
                     }
                     else
                         regs = it.MB_op.MB_read(8960, 100, false, null, 0);
+                    if (regs == null && !break_while_flag)
+                    {
+                        MsgColor = Brushes.Red;
+                        return_message = "read_file_CBTB() read fail on GW " + it.Id.ToString();
+                        break_while_flag = true;
+                    }
                 }
                 if (break_while_flag == true)
                     break;
 
                 // Each register supplies two bytes, in the machine's byte order.
                 Buffer.BlockCopy(regs, 0, buffer, 0, regs.Length * 2);
-                cbuff = new char[regs.Length * 2];
+                cbuff = new char[Math.Min(regs.Length * 2, file_size - i * 200)];
                 Array.Clear(cbuff, 0, cbuff.Length);
                 // Each byte becomes one char, so the content is treated as single-byte text.
-                Array.Copy(buffer, cbuff, regs.Length * 2);
+                Array.Copy(buffer, cbuff, cbuff.Length);
                 string instr1 = new string(cbuff);
                 // Bare LF is turned into CR LF. A CR LF already in the data becomes CR CR LF.
                 string outstr = instr1.Replace(removestr, instr);
                 tw.Write(outstr);
 
-                // Progress is scaled to 0..10000 over the full chunks. For a file under 200 bytes
-                // the divisor is 0 and the float result is not a number.
-                int progress = (int)((float)i / (float)(file_size / 200) * 10000);
+                // Progress is scaled to 0..10000 over the full chunks; a file under 200 bytes is
+                // read in one pass.
+                int progress = (file_size < 200) ? 10000 : (int)((float)i / (float)(file_size / 200) * 10000);
                 worker.ReportProgress(progress, new LogParams(return_message,MsgColor));
             }
             tw.Close();
@@ -218,7 +224,7 @@ namespace multi_gw_control
 
                         int i = 0;
                         // The first register named "Sensor" in request[0] takes the channel count.
-                        // If there is no such entry, indexing runs past the end of the array.
+                        // If there is no such entry, the template keeps its counts.
                         string name_string = trims_jsons_form.request[0].registers[i].name;
                         while (name_string != null)
                         {
@@ -229,7 +235,7 @@ namespace multi_gw_control
                             }
 
                             i++;
-                            name_string = trims_jsons_form.request[0].registers[i].name;
+                            name_string = (i < trims_jsons_form.request[0].registers.Count) ? trims_jsons_form.request[0].registers[i].name : null;
                         }
 
                         string GWID = split[6];
@@ -237,7 +243,7 @@ namespace multi_gw_control
                         // File names pad the id to two digits, e.g. id 3, template T, 4 channels
                         // gives ssx_03_template_T_4channels.jsn. The padding applies only if the
                         // id is numeric.
-                        File.WriteAllText(string.Format("{0}\\ssx_{1:D2}_template_{2}_{3}channels.jsn", GW_CBTB_folder, trims_jsons_form.config.id, GWID, split[7]), JsonConvert.SerializeObject(trims_jsons_form, Newtonsoft.Json.Formatting.Indented));
+                        File.WriteAllText(string.Format("{0}\\ssx_{1:D2}_template_{2}_{3}channels.jsn", GW_CBTB_folder, int.TryParse(split[0], out int id) ? (object)id : split[0], GWID, split[7]), JsonConvert.SerializeObject(trims_jsons_form, Newtonsoft.Json.Formatting.Indented));
 
                     }
                     //now read next line

@@ -260,9 +260,9 @@ namespace multi_gw_control
                                 it.SLVledColor = Brushes.LightGreen;
                                 ssx.SLVledColor = Brushes.LightGreen;
                             }
-                            // This OK message is logged even when the save command failed; the red
-                            // led and the earlier message are the only signs of that failure.
-                            worker.ReportProgress(-1, new LogParams("GW " + it.Id.ToString() + ", ssx: " + ssx.id.ToString() + ". OK and save to NVM!", Brushes.Green, proc));
+                            // The OK message is logged only when the save command succeeded.
+                            if (reason == null)
+                                worker.ReportProgress(-1, new LogParams("GW " + it.Id.ToString() + ", ssx: " + ssx.id.ToString() + ". OK and save to NVM!", Brushes.Green, proc));
                         }
                         else
                         {

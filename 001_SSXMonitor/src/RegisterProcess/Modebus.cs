@@ -89,7 +89,7 @@ namespace RegisterProcess
 
     /// <summary>
     /// Bit-field register whose raw value is held in bval; a UInt32 bval takes two registers, any
-    /// other non-null bval is taken as UInt16 and takes one.
+    /// other bval, or none, is taken as UInt16 and takes one.
     /// </summary>
     [Serializable()]
     public class StructBits
@@ -153,7 +153,7 @@ namespace RegisterProcess
         public UInt16 GetNumberModbusReg()
         {
             // Counts 16-bit registers for the list. Example: UInt16, float, UInt64 gives 1 + 2 + 4
-            // = 7; three byte entries add 3 / 2 = 1.
+            // = 7; three byte entries in a row add 2.
             UInt16 nRegs = 0;
             int n8bitreg = 0;
 
@@ -161,22 +161,22 @@ namespace RegisterProcess
 
             foreach (MbusReg el in RegList)
             {
+                // A byte left alone before a wider value takes a register of its own.
+                if (n8bitreg % 2 != 0 && !(el.nValue is byte || el.nValue is sbyte))
+                    n8bitreg++;
                 //запрашиваемые регистры 
                 if (el.nValue is BitArray)
                     nRegs += (UInt16)(((BitArray)el.nValue).Length / 16);
 
-                // A StructBits with a null bval adds no register, yet LoadRegisters still casts it
-                // to UInt16 and SaveRegisters still reads one register for it.
+                // A StructBits with a null bval takes one register, as LoadRegisters writes 0 for
+                // it and SaveRegisters reads one register for it.
                 if (el.nValue is StructBits)
                 {
                     StructBits field = (StructBits)el.nValue;
-                    if (field.bval != null)
-                    {
-                        nRegs += 1;
+                    nRegs += 1;
 
-                        if (field.bval is UInt32)
-                            nRegs += 1;
-                    }
+                    if (field.bval is UInt32)
+                        nRegs += 1;
                 }
                 else if (el.nValue is UInt16 || el.nValue is Int16)
                     nRegs += 1;
@@ -190,10 +190,9 @@ namespace RegisterProcess
 
             if (n8bitreg > 0)
             {
-                // Bytes are packed two per register, so an odd count rounds down; the register is
-                // added back only when nothing else was counted, so a single byte alone still gets
-                // one register.
-                nRegs += (UInt16)(n8bitreg / 2);
+                // Bytes are packed two per register, so an odd count rounds up and a single byte
+                // alone still gets one register.
+                nRegs += (UInt16)((n8bitreg + 1) / 2);
                 if (nRegs == 0)
                     nRegs += 1;
             }
@@ -239,6 +238,9 @@ namespace RegisterProcess
 
             foreach (var el in reg)
             {
+                // A byte left alone before a wider value is emitted in a register of its own.
+                if (x8flag != 0 && !(el.nValue is byte || el.nValue is sbyte))
+                    reglist.Add(BitConverter.ToUInt16(arr, 0));
                 if (el.nValue is byte || el.nValue is sbyte)
                 {
                     if (x8flag == 0)
@@ -246,7 +248,7 @@ namespace RegisterProcess
                         arr = new Byte[] { Convert.ToByte(el.nValue), 0 };
                         x8flag++;
                         // Nothing is emitted yet; the register is written when the second byte
-                        // arrives. A trailing single byte is dropped and gives no register.
+                        // arrives, or when the byte is left alone.
                         continue;
                     }
                     else
@@ -285,7 +287,7 @@ namespace RegisterProcess
                     if (ar.bval is UInt32)
                         arr = BitConverter.GetBytes((UInt32)ar.bval);
                     else
-                        arr = BitConverter.GetBytes((UInt16)ar.bval);
+                        arr = BitConverter.GetBytes(Convert.ToUInt16(ar.bval));
                 }
                 else
                     return;
@@ -297,6 +299,8 @@ namespace RegisterProcess
                 for (int n = 0; n < arr.Length; n += 2)
                     reglist.Add(BitConverter.ToUInt16(arr, n));
             }
+            if (x8flag != 0)
+                reglist.Add(BitConverter.ToUInt16(arr, 0));
 
             // mbReg is replaced, so its length follows the packed list rather than the size set
             // when the map was loaded.
@@ -335,6 +339,12 @@ namespace RegisterProcess
                 {
                     // Unpacking must walk RegList in the same order and with the same type widths
                     // as LoadRegisters, otherwise every later entry moves to the wrong register.
+                    // A byte left alone before a wider value had a register of its own.
+                    if (x8flag != 0 && !(el.nValue is byte || el.nValue is sbyte))
+                    {
+                        x8flag = 0;
+                        nReg++;
+                    }
                     if (el.nValue is byte)
                     {
                         // x8flag chooses the low byte (0) or the high byte (1) of reg[nReg]; the
@@ -363,8 +373,6 @@ namespace RegisterProcess
                     }
                     else if (el.nValue is UInt16)
                     {
-                        // A 16-bit or wider value does not reset x8flag, so a byte left alone
-                        // before it keeps the register pointer on that shared register.
                         el.nValue = reg[nReg++];
                         if (el.Value != null)
                             el.Value = ((UInt16)el.nValue).ToString(el.strFormat, nfi);
@@ -429,7 +437,7 @@ namespace RegisterProcess
                     else if (el.nValue is BitArray || el.nValue is StructBits)
                     {
                         // StructBits takes 2 bytes, or 4 bytes when bval is UInt32; a BitArray
-                        // takes Count / 8 bytes, yet only one or two registers are copied below.
+                        // takes Count / 8 bytes, one register for each two.
                         int n = 2;
 
                         if (el.nValue is StructBits)
@@ -447,8 +455,8 @@ namespace RegisterProcess
                         arr = new byte[n];
                         BitConverter.GetBytes(reg[nReg++]).CopyTo(arr, 0);
                         n -= 2;
-                        if (n != 0)
-                            BitConverter.GetBytes(reg[nReg++]).CopyTo(arr, 2);
+                        for (int b = 2; b < arr.Length; b += 2)
+                            BitConverter.GetBytes(reg[nReg++]).CopyTo(arr, b);
 
                         if (el.nValue is StructBits)
                             (el.nValue as StructBits).bval = (n == 0) ? (object)BitConverter.ToUInt16(arr, 0) : BitConverter.ToUInt32(arr, 0);
@@ -587,7 +595,10 @@ namespace RegisterProcess
                 {
                     (ModbusMaster as ModbusSerialMaster).WriteMultipleRegisters(slaveID, RegAddr, data);
                 }
-                catch { }
+                catch
+                {
+                    throw;
+                }
             }
             else
             {
@@ -683,9 +694,11 @@ namespace RegisterProcess
                 };
 
                 XmlSerializer mySerializer = new XmlSerializer(typeof(List<HldRegisters>), myTypes);
-                StreamReader myFileStream = new StreamReader(fname);
-                deviceScheme = (List<HldRegisters>)mySerializer.Deserialize(myFileStream);
-                myFileStream.Close();
+                using (StreamReader myFileStream = new StreamReader(fname))
+                {
+                    deviceScheme = (List<HldRegisters>)mySerializer.Deserialize(myFileStream);
+                    myFileStream.Close();
+                }
 
                 status = (deviceScheme != null);
                 if (status)
@@ -716,16 +729,18 @@ namespace RegisterProcess
                 };
 
                 XmlSerializer mySerializer = new XmlSerializer(typeof(List<HldRegisters>), myTypes);
-                StreamWriter myWriter = new StreamWriter(fname);
-                mySerializer.Serialize(myWriter, deviceScheme);
-                myWriter.Close();
+                using (StreamWriter myWriter = new StreamWriter(fname))
+                {
+                    mySerializer.Serialize(myWriter, deviceScheme);
+                    myWriter.Close();
+                }
+                status = true;
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            // Always returns false even after the file is written; failures come through as
-            // exceptions.
+            // Failures come through as exceptions.
             return status;
         }
     }

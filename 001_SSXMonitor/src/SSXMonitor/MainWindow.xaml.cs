@@ -256,11 +256,11 @@ namespace SSXMonitor
 						int tmp1 = cbBox_StopBits.SelectedIndex;
 
 						// An index outside the lists, including -1 for no selection, falls back to
-						// index 0 of each list.
+						// Parity None and StopBits One; the serial port rejects StopBits None.
 						if(tmp<0 || tmp>4)
 							tmp = 0; 
-						if (tmp1 < 0 || tmp1 > 3)
-							tmp1 = 0; 
+						if (tmp1 < 1 || tmp1 > 3)
+							tmp1 = 1; 
 						ComPort = new SerialPort(cbBox_SerialPort.Text, Convert.ToInt32(cbBox_BaudRate.Text), (Parity)tmp, 8, (StopBits)tmp1)
 						{
 							ReadTimeout = 1000,
@@ -321,6 +321,7 @@ namespace SSXMonitor
                             }
                             catch (Exception err)
                             {
+                                tcp_modbus.Close();
                                 Btn_Open_IP.Content = "Open";
                                 MessageBox.Show(err.Message, "Error abrir puerto IP", MessageBoxButton.OK, MessageBoxImage.Warning);
                             }
@@ -401,7 +402,7 @@ namespace SSXMonitor
 			}
 			else
 			{
-				open_file.InitialDirectory = System.IO.Path.GetDirectoryName(Assembly.GetAssembly(typeof(MainWindow)).CodeBase) + "\\Device";							
+				open_file.InitialDirectory = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetAssembly(typeof(MainWindow)).CodeBase).LocalPath) + "\\Device";							
 			}
 			if (select_window || !found)
 			{
@@ -436,7 +437,7 @@ namespace SSXMonitor
 
 			// Filter files by extension 
 			save_file.Filter = "Xml files (*.xml)|*.xml| All files(*.*)|*.*";
-			save_file.InitialDirectory = Assembly.GetExecutingAssembly().Location;
+			save_file.InitialDirectory = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
 			bool? result = save_file.ShowDialog();
 

@@ -118,11 +118,12 @@ namespace SSXMonitor
             Led.Fill = Brush_Led[Convert.ToInt32(state)];
             bState = state;
             bBlink = blink;
+            // A steady lamp too is timed from this write.
+            Start_tm = DateTime.Now;
             
             if (bBlink)
             {
                 bReady = false;
-                Start_tm = DateTime.Now;
             }
         }
 
@@ -134,11 +135,11 @@ namespace SSXMonitor
             Period_tm = Periode;
 
             bBlink = blink;
+            Start_tm = DateTime.Now;
 
             if (bBlink)
             {
                 bReady = false;
-                Start_tm = DateTime.Now;
             }
         }
     }

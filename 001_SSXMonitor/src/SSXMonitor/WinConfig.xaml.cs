@@ -88,6 +88,10 @@ namespace SSXMonitor
             drvControl       = trkConfig;
             winConfigRegMap  = ModbusMap;
             LoadCfgValues("NoDevice", ModbusMap);
+            Autoload_timer = new DispatcherTimer();
+            Autoload_timer.Tick += Autoload_Tick;
+            led_timer = new DispatcherTimer { Interval = new TimeSpan(0, 0, 0, 0, 250) };
+            led_timer.Tick += led_Tick;
         }
         public void LoadCfgValues(string DeviceName, List<HldRegisters> ModbusMap)
         {
@@ -248,11 +252,14 @@ namespace SSXMonitor
 
         void DtGrid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
-            // Any parse failure rolls the cell back to its text from before the edit.
+            // Any parse failure rolls the cell back to its text from before the edit, and a
+            // cancelled edit (Escape) leaves the register as it was.
             MbusReg reg = e.EditingElement.DataContext as MbusReg;
             string currValue = reg.Value;
             try
             {
+                if (e.EditAction == DataGridEditAction.Cancel)
+                    return;
                 reg.Value = ((e.EditingElement as TextBox).Text);
                 GetRegValueFromString(reg);
             }
@@ -310,7 +317,7 @@ namespace SSXMonitor
         #region user functions
         private void MenuItem_Read_Click(object sender, RoutedEventArgs e)
         {
-            HldRegisters hreg = winConfigRegMap.Find(x => x.Name == (Tab_Config.SelectedItem as TabItem).Name);
+            HldRegisters hreg = winConfigRegMap.Find(x => x.Name == (Tab_Config.SelectedItem as TabItem)?.Name);
             if (hreg != null)
             {
                 bool result = false;
@@ -344,7 +351,7 @@ namespace SSXMonitor
         {
             // Writes the group of the selected tab. The light goes lime when no group matches,
             // because only a failed write counts as an error.
-            SendHldReg = winConfigRegMap.Find(x => x.Name == (Tab_Config.SelectedItem as TabItem).Name);
+            SendHldReg = winConfigRegMap.Find(x => x.Name == (Tab_Config.SelectedItem as TabItem)?.Name);
             if ((SendHldReg != null) && (drvControl.WrModBus(SendHldReg) == null))
             {
                 MessageBox.Show(SendHldReg.Name, "Upload Data Error",

@@ -15,8 +15,8 @@ namespace SSXMonitor
         {
             InitializeComponent();
 
-            Slave_Address = slv_addr;
-            // With a null argument the box starts empty.
+            Slave_Address = slv_addr ?? new RegisterProcess.MbusReg();
+            // With a null argument the box starts empty, and the address goes into a new entry.
             txBox_SlaveAddr.Text= slv_addr?.nValue.ToString();
         }
 

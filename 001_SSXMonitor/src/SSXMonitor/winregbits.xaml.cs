@@ -149,12 +149,13 @@ namespace SSXMonitor
 
         /// <summary>
         /// Rebuilds the register from the selected dropdown entries. A field whose dropdown has no
-        /// selection, or that has no labels, contributes 0.
+        /// selection, or that has no labels, keeps its bits.
         /// </summary>
         public void UpdateRegBits(ItemCollection ItemCol, StructBits StBits)
         {
             int bitdescNo;
             int Value = 0;
+            int Mask = 0;
             int startpos = 0;
             ComboBox ibox = null;
             BitArray iRbits = new BitArray(32);
@@ -181,16 +182,19 @@ namespace SSXMonitor
                     {
                         bitdescNo =
                             bit.label.Find((BitsDictionary x) => (x.key == (ibox.SelectedItem as string))).value;
+                        Mask |= (int)(((1L << bit.nbits) - 1) << startpos);
                     }
                 }
                 // Example: field value 2 at start bit 3 adds 0x10.
                 Value |= (int)bitdescNo << startpos;
                 startpos += (ushort)bit.nbits;
             }
-            // Only bits below the end of the last field are overwritten. Bits above it keep their
+            // Only the bits of fields with a selected entry are overwritten. The others keep their
             // device values.
             for (int ii = 0; ii < startpos; ii++)
             {
+                if ((Mask & (1 << ii)) == 0)
+                    continue;
                 if (StBits.bval is uint)
                 {
 
@@ -231,12 +235,12 @@ namespace SSXMonitor
         {
             try
             {
-                // The text is read as hex without a prefix, so "00FF" gives 255. Invalid text
-                // restores the previous value in the catch.
+                // The text is read as hex without a prefix, so "00FF" gives 255. Invalid text, or
+                // more than 16 bits for a 16-bit register, restores the previous value in the catch.
                 uint tmp = uint.Parse(txBox_BitsValue.Text, System.Globalization.NumberStyles.AllowHexSpecifier);
                 if (BitDesCpy != null)
                 {
-                    BitDesCpy.bval = (BitDesCpy.bval is uint) ? (object)tmp : (ushort)tmp;
+                    BitDesCpy.bval = (BitDesCpy.bval is uint) ? (object)tmp : Convert.ToUInt16(tmp);
                     UpdateStructBits(BitDesCpy);
                 }
             }
