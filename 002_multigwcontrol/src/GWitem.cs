@@ -413,7 +413,7 @@ namespace multi_gw_control
             pp.Worker = p.Worker;
             GWitem gw = this;
 
-            pp.MbAddr = 19456; //read
+            pp.MbAddr = MBaddr.REG_CFG_SYS; //read
             pp.N_regs = 5;
             Process_GWs.read_from_GW(pp, gw);
 
@@ -433,7 +433,7 @@ namespace multi_gw_control
             buff[0] = 1;   //set Config mode
             // Unlike the overload above, this writes with unit id 0 and neither checks nor
             // re-reads the current mode.
-            string e = MB_op.MB_write(19456, buff, false, null, 0);
+            string e = MB_op.MB_write(MBaddr.REG_CFG_SYS, buff, false, null, 0);
             return e;
         }
 
@@ -465,7 +465,7 @@ namespace multi_gw_control
 			if (this.MB_op != null)
 			{
 				ushort[] gwstat = null;
-				gwstat = this.MB_op.MB_read(26112, 6, false, null, 0);
+				gwstat = this.MB_op.MB_read(MBaddr.GW_DATA_TO_FE, 6, false, null, 0);
 				if (gwstat != null)
 				{
 					// Status flags are ORed in, so a modified flag set once stays set across later
@@ -514,7 +514,7 @@ namespace multi_gw_control
 			// entry. Entries with id 0 are skipped, which then triggers the count mismatch below.
 			for (i = 0; i < this.Nslv; i++)
 			{
-				gwRegs = this.MB_op.MB_read(20736, 20, false, null, 1);
+				gwRegs = this.MB_op.MB_read(MBaddr.READ_ITEM_CB_TABLE, 20, false, null, 1);
 				if (gwRegs != null)
 				{
 					cb = new CBitem();
@@ -809,8 +809,8 @@ namespace multi_gw_control
 			else
 			{
 				// The command code 0xE1 is written to the system command register with unit id 1.
-				buff[0] = 0xE1;
-				return this.MB_op.MB_write(20224, buff, false, null, 1);
+				buff[0] = MBaddr.CMD_RESET;
+				return this.MB_op.MB_write(MBaddr.CMD, buff, false, null, 1);
 			}
 		}
 
@@ -827,7 +827,7 @@ namespace multi_gw_control
 			else
 			{
 				buff[0] = 1;
-				return this.MB_op.MB_write(512, buff, false, null, 1);
+				return this.MB_op.MB_write(MBaddr.REG_GW_CMD, buff, false, null, 1);
 			}
 		}
 		internal string set_ssx_id_mac(byte cbId, byte[] mac)
@@ -843,7 +843,7 @@ namespace multi_gw_control
 				// Copies 8 MAC bytes into words 1..4 (byte offset 2), leaving word 0 as the id;
 				// mac must hold at least 8 bytes or BlockCopy throws.
 				Buffer.BlockCopy(mac, 0, buff, 2, 8);
-				return this.MB_op.MB_write(28672, buff, false, mac, cbId);
+				return this.MB_op.MB_write(MBaddr.SLV_ID_MAC, buff, false, mac, cbId);
 			}
 		}
 

@@ -113,7 +113,7 @@ namespace multi_gw_control
             // The list is copied on the UI thread, which is the one that changes it.
             foreach (GWitem item in Dispatcher.Invoke(() => GwLinkedList.ToList()))
             {
-                item.MB_op.MB_read(0x100, 1, false);
+                item.MB_op.MB_read(MBaddr.REG_GW_CFG, 1, false);
                 Thread.Sleep(500);
             }
         }
@@ -355,41 +355,41 @@ namespace multi_gw_control
             // The arguments are the update address, then the read address and register count.
             // read_one_slave_Completed dispatches on the read address, so each read address must
             // have a case there.
-            Do_work_ONE_SLAVEs(0x7F02, 0x4300, 0xA, "Read Slave Lora conf", Process_slaves.Read_ONE_slave);
+            Do_work_ONE_SLAVEs(0x7F02, MBaddr.SLV_LORA_CONFIG, 0xA, "Read Slave Lora conf", Process_slaves.Read_ONE_slave);
         }
 
         public void Read_SYS_slave_click(Object sender, RoutedEventArgs e)
         {
-            Do_work_ONE_SLAVEs(0x7F07, 0x4C00, 0xE, "Read Slave Sys conf", Process_slaves.Read_ONE_slave);
+            Do_work_ONE_SLAVEs(MBaddr.SLV_UPDATE_SYS_CFG, MBaddr.SLV_SYS_CONFIG, 0xE, "Read Slave Sys conf", Process_slaves.Read_ONE_slave);
         }
 
         public void Read_holding_slave_click(Object sender, RoutedEventArgs e)
         {
-            Do_work_ONE_SLAVEs(0x7F07, 0x113, 0x13, "Read Slave Holding Registers", Process_slaves.Read_ONE_slave);
+            Do_work_ONE_SLAVEs(0x7F07, MBaddr.SLV_REG_HOLDING, 0x13, "Read Slave Holding Registers", Process_slaves.Read_ONE_slave);
         }
 
         public void Read_HVconf_slave_click(Object sender, RoutedEventArgs e)
         {
-            Do_work_ONE_SLAVEs(0x7F07, 0x4B00, 0x6, "Read Slave HV conf", Process_slaves.Read_ONE_slave);
+            Do_work_ONE_SLAVEs(0x7F07, MBaddr.SLV_REG_CFG_HV, 0x6, "Read Slave HV conf", Process_slaves.Read_ONE_slave);
         }
 
         public void Read_CHANNEL_MAP_click(Object sender, RoutedEventArgs e)
         {
-            Do_work_ONE_SLAVEs(0x7F06, 0x7A00, 0x10, "Read channel map conf", Process_slaves.Read_ONE_slave);
+            Do_work_ONE_SLAVEs(MBaddr.SLV_UPDATE_REG_CFG_MUX_CHANNELS, MBaddr.SLV_REG_CFG_MUX_CHANNELS, 0x10, "Read channel map conf", Process_slaves.Read_ONE_slave);
         }
 
         public void Read_ANALOG_BOTTOM_ONE_slave_click(Object sender, RoutedEventArgs e)
         {
             // 5 * 4 * 6 = 120 registers: 20 channels of three floats, two registers each. This
             // matches the 20-item bottom list that butt_ANALOG_to_selecteds_Click writes.
-            Do_work_ONE_SLAVEs(0x7F42, 0x4200, 5 * 4 * 6, "Read Analog Bottom conf", Process_slaves.Read_ONE_slave);
+            Do_work_ONE_SLAVEs(MBaddr.SLV_UPDATE_REG_CFG_ANALOG_IN, MBaddr.SLV_REG_CFG_ANALOGIN, 5 * 4 * 6, "Read Analog Bottom conf", Process_slaves.Read_ONE_slave);
         }
 
         public void Read_ANALOG_TOP_ONE_slave_click(Object sender, RoutedEventArgs e)
         {
             // 0x6C = 108 registers for 18 modules of three floats. This matches the write in
             // butt_ANALOG_TOP_to_selecteds_Click.
-            Do_work_ONE_SLAVEs(0x7F4E, 0x4600, 0x6C, "Read Analog Top conf", Process_slaves.Read_ONE_slave);
+            Do_work_ONE_SLAVEs(MBaddr.SLV_UPDATE_REG_CFG_ANALOG_IN_SLV, MBaddr.SLV_REG_CFG_ANALOGIN_TOP, 0x6C, "Read Analog Top conf", Process_slaves.Read_ONE_slave);
         }
 
         private void Read_SYS_SELECTED_slave_click(object sender, RoutedEventArgs e)//slavesSYS
@@ -398,7 +398,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("SysConf From selected");
             p.N_regs = 14;
-            p.MbAddr = 0x4C00;
+            p.MbAddr = MBaddr.SLV_SYS_CONFIG;
             p.Th_proc = Process_slaves.Read_SELECTED_slaves;
             p.SaveNVM = false;
             p.Type = Process_type.TO_SELECTED_SLAVES;
@@ -411,7 +411,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("LoRa run params From selected");
             p.N_regs = 2;
-            p.MbAddr = 0x200;
+            p.MbAddr = MBaddr.SLV_LORA_RUN;
             p.Th_proc = Process_slaves.Read_SELECTED_slaves;
             p.SaveNVM = false;
             p.Type = Process_type.TO_SELECTED_SLAVES;
@@ -424,7 +424,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("SSX Version From selected");
             p.N_regs = 18;
-            p.MbAddr = 0x6000;
+            p.MbAddr = MBaddr.SLV_VERSION;
             p.Th_proc = Process_slaves.Read_SELECTED_slaves;
             p.SaveNVM = false;
             p.Type = Process_type.TO_SELECTED_SLAVES;
@@ -437,7 +437,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("SSX HV_conf From selected");
             p.N_regs = 6;
-            p.MbAddr = 0x4B00;
+            p.MbAddr = MBaddr.SLV_REG_CFG_HV;
             p.Th_proc = Process_slaves.Read_SELECTED_slaves;
             p.SaveNVM = false;
             p.Type = Process_type.TO_SELECTED_SLAVES;
@@ -526,7 +526,7 @@ namespace multi_gw_control
         private void butt_read_GWs_sys_Click(object sender, RoutedEventArgs e)
         {
             ProcItem p = new ProcItem("Read GW sysConfig");
-            p.MbAddr = 0x100;
+            p.MbAddr = MBaddr.REG_GW_CFG;
             p.Type = Process_type.TO_GWs;
             p.Th_proc = Process_GWs.read_from_GW;
             p.N_regs = 5;
@@ -536,7 +536,7 @@ namespace multi_gw_control
         private void butt_version_Click(object sender, RoutedEventArgs e)
         {
             ProcItem p = new ProcItem("Read GW firmware version");
-            p.MbAddr = 0x1F00;
+            p.MbAddr = MBaddr.REG_VERSION;
             p.N_regs = 1;
             p.Th_proc = Process_GWs.read_from_GW;
             p.Type = Process_type.TO_GWs;
@@ -546,7 +546,7 @@ namespace multi_gw_control
         private void buttonReadZoneTime_Click(object sender, RoutedEventArgs e)
         {
             ProcItem p = new ProcItem("Read Zone Time");
-            p.MbAddr = 0x500;
+            p.MbAddr = MBaddr.REG_GW_TIME_ZONE_PRESENT;
             p.N_regs = 40;
             p.Th_proc = Process_GWs.read_from_GW;
             p.Type = Process_type.TO_GWs;
@@ -556,7 +556,7 @@ namespace multi_gw_control
         public void buttonReadTime_Click(object sender, RoutedEventArgs e)
         {
             ProcItem p = new ProcItem("Read GW Date/Time");
-            p.MbAddr = 0x400;
+            p.MbAddr = MBaddr.REG_GW_DATE_TIME;
             p.N_regs = 6;
             p.Th_proc = Process_GWs.read_from_GW;
             p.Type = Process_type.TO_GWs;
@@ -566,7 +566,7 @@ namespace multi_gw_control
         private void ButtGWCommSettRead_Click (object sender, RoutedEventArgs e)
         {
             ProcItem p = new ProcItem("Read IP config");
-            p.MbAddr = 0x106;
+            p.MbAddr = MBaddr.REG_GW_IP_CFG;
             p.N_regs = 6;
             p.Th_proc = Process_GWs.read_from_GW;
             p.Type = Process_type.TO_GWs;
@@ -576,7 +576,7 @@ namespace multi_gw_control
         private void ButtGW_NTP_server_Read_Click(object sender, RoutedEventArgs e)
         {
             ProcItem p = new ProcItem("Read NTP server");
-            p.MbAddr = 0x700;
+            p.MbAddr = MBaddr.REG_GW_NTP_SERVER;
             p.N_regs = 40;
             p.Th_proc = Process_GWs.read_from_GW;
             p.Type = Process_type.TO_GWs;
@@ -604,7 +604,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("ZoneTime_to_GW");
             p.Buff = new ushort[widht];
-            p.MbAddr = 0x500;
+            p.MbAddr = MBaddr.REG_GW_TIME_ZONE_PRESENT;
             // N_regs rounds the character count up to whole registers, two characters per
             // register. A 13-character zone name gives 13 / 2 + 1 = 7 registers.
             p.N_regs = (ushort)(widht / 2 + (widht % 2));
@@ -636,7 +636,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("NTP_server_to_GW");
             p.Buff = new ushort[widht];
-            p.MbAddr = 0x700;
+            p.MbAddr = MBaddr.REG_GW_NTP_SERVER;
             // This is the same round-up as the zone name. The single space set above gives width 1
             // and so 1 register, which means at least one register is always written.
             p.N_regs = (ushort)(widht / 2 + (widht % 2));
@@ -658,7 +658,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("Sys_config_to_GWs");
             p.Buff = new ushort[5];
-            p.MbAddr = 0x100;
+            p.MbAddr = MBaddr.REG_GW_CFG;
             p.N_regs = 5;
             p.Th_proc = Process_GWs.write_to_GW;
             p.Type = Process_type.TO_GWs;
@@ -689,7 +689,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("dateTieme_to_GW");
             p.Buff = new ushort[6];
-            p.MbAddr = 0x400;
+            p.MbAddr = MBaddr.REG_GW_DATE_TIME;
             p.N_regs = 6;
             p.Th_proc = Process_GWs.write_to_GW;
             p.Type = Process_type.TO_GWs;
@@ -723,7 +723,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("IP_config_to_GW");
             p.Buff = new ushort[6];
-            p.MbAddr = 0x106;
+            p.MbAddr = MBaddr.REG_GW_IP_CFG;
             p.N_regs = 6;
             p.Th_proc = Process_GWs.write_to_GW;
             p.Type = Process_type.TO_GWs;
@@ -767,55 +767,55 @@ namespace multi_gw_control
             {
                 case 0:
                     p.Name = "sntp ON";
-                    p.MbAddr = 0x406;
+                    p.MbAddr = MBaddr.REG_GW_SNTP_ENABLED;
                     p.Buff[0] = 1;
                     Do_work_selected_GWs(p);
                     break;
 
                 case 1:
                     p.Name = "sntp OFF";
-                    p.MbAddr = 0x406;
+                    p.MbAddr = MBaddr.REG_GW_SNTP_ENABLED;
                     p.Buff[0] = 0;
                     Do_work_selected_GWs(p);
                     break;
 
                 case 3:
                     p.Name = "DataLog Mode";
-                    p.MbAddr = 0x100;
+                    p.MbAddr = MBaddr.REG_GW_CFG;
                     p.Buff[0] = 0;
                     Do_work_selected_GWs(p);
                     break;
 
                 case 4:
                     p.Name = "Config Mode";
-                    p.MbAddr = 0x100;
+                    p.MbAddr = MBaddr.REG_GW_CFG;
                     p.Buff[0] = 1;
                     Do_work_selected_GWs(p);
                     break;
 
                 case 6:
                     p.Name = "save_GW_NVM";
-                    p.MbAddr = 0x200;
+                    p.MbAddr = MBaddr.REG_GW_CMD;
                     p.Buff[0] = 1;
                     Do_work_selected_GWs(p);
                     break;
 
                 case 8:
                     p.Name = "reset_GW";
-                    p.Buff[0] = 0xe1;
+                    p.Buff[0] = MBaddr.CMD_RESET;
                     Do_work_selected_GWs(p);
                     break;
 
                 case 10:
                     p.Name = "SSH as root";
-                    p.MbAddr = 0x200;
+                    p.MbAddr = MBaddr.REG_GW_CMD;
                     p.Buff[0] = 0x4;
                     Do_work_selected_GWs(p);
                     break;
 
                 case 11:
                     p.Name = "Set root Passwd";
-                    p.MbAddr = 0x200;
+                    p.MbAddr = MBaddr.REG_GW_CMD;
                     p.Buff[0] = 0x5;
                     Do_work_selected_GWs(p);
                     break;
@@ -851,7 +851,7 @@ namespace multi_gw_control
             {
                 ProcItem p = new ProcItem("");
                 p.Buff = new ushort[2];
-                p.MbAddr = 0x4f00;
+                p.MbAddr = MBaddr.SLV_CMD;
                 p.Th_proc = Process_slaves.Write_SELECTED_slaves;
                 p.Type = p_type;
                 // Indexes 3 and 5 are separators and send nothing. Every command writes two
@@ -860,34 +860,34 @@ namespace multi_gw_control
                 {
                     case 0:
                         p.Name = "Zero Botton&Top";
-                        p.Buff[0] = (ushort)0xe0;
-                        p.Buff[1] = (ushort)0x3;
+                        p.Buff[0] = MBaddr.CMD_ZERO;
+                        p.Buff[1] = 0x3;
                         Do_work_selected_GWs(p);
                         break;
                     case 1:
                         p.Name = "Zero Top";
-                        p.Buff[0] = (ushort)0xe0;
-                        p.Buff[1] = (ushort)0x2;
+                        p.Buff[0] = MBaddr.CMD_ZERO;
+                        p.Buff[1] = 0x2;
                         Do_work_selected_GWs(p);
                         break;
                         
                     case 2:
                         p.Name = "Zero Bottom";
-                        p.Buff[0] = (ushort)0xe0;
-                        p.Buff[1] = (ushort)0x1;
+                        p.Buff[0] = MBaddr.CMD_ZERO;
+                        p.Buff[1] = 0x1;
                         Do_work_selected_GWs(p);
                         break;
                     case 4:
                         p.Name = "saveNVM_ssx";
-                        p.Buff[0] = (ushort)0xf0;
-                        p.Buff[1] = (ushort)0x1;
+                        p.Buff[0] = MBaddr.CMD_SAVE_CONFIG_NVM;
+                        p.Buff[1] = 0x1;
                         Do_work_selected_GWs(p);
                         break;
 
                     case 6:
                         p.Name = "Reset_ssx";
-                        p.Buff[0] = (ushort)0xe1;
-                        p.Buff[1] = (ushort)0x3;
+                        p.Buff[0] = MBaddr.CMD_RESET;
+                        p.Buff[1] = 0x3;
                         Do_work_selected_GWs(p);
                         break;
                 }
@@ -956,7 +956,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("LoraConf to selected");
             p.Buff = new ushort[6];
-            p.MbAddr = 0x4300;
+            p.MbAddr = MBaddr.SLV_LORA_CONFIG;
             p.Th_proc = Process_slaves.Write_SELECTED_slaves;
             p.SaveNVM = true;
             p.Type = Process_type.TO_SELECTED_SLAVES;
@@ -978,7 +978,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("SysConf to selected");
             p.Buff = new ushort[4];
-            p.MbAddr = 0x4c00;
+            p.MbAddr = MBaddr.SLV_SYS_CONFIG;
             p.Th_proc = Process_slaves.Write_SELECTED_slaves;
             p.SaveNVM = false;
             p.Type = Process_type.TO_SELECTED_SLAVES;
@@ -1037,7 +1037,7 @@ namespace multi_gw_control
             // Six registers per channel: K, offset and nMean as floats of two registers each. 20
             // items give 120 registers.
             p.Buff = new ushort[analogConfList.Count * 6];     //3 floats * 2 regs per channel
-            p.MbAddr = 0x4200;
+            p.MbAddr = MBaddr.SLV_REG_CFG_ANALOGIN;
             p.Th_proc = Process_slaves.Write_SELECTED_slaves;
             p.Type = Process_type.TO_SELECTED_SLAVES;
 
@@ -1059,7 +1059,7 @@ namespace multi_gw_control
             // 18 * 3 * 2 = 108. The loop below indexes 18 items, so analogConfListSlave must hold
             // at least 18.
             p.Buff = new ushort[108];     //18 modules * 3 floats * 2 regs
-            p.MbAddr = 0x4600;
+            p.MbAddr = MBaddr.SLV_REG_CFG_ANALOGIN_TOP;
             p.Th_proc = Process_slaves.Write_SELECTED_slaves;
             p.Type = Process_type.TO_SELECTED_SLAVES;
 
@@ -1079,7 +1079,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("HV to selected");
             p.Buff = new ushort[6];     //3 floats * 2 regs
-            p.MbAddr = 0x4B00;
+            p.MbAddr = MBaddr.SLV_REG_CFG_HV;
             p.Th_proc = Process_slaves.Write_SELECTED_slaves;
             p.Type = Process_type.TO_SELECTED_SLAVES;
 
@@ -1099,7 +1099,7 @@ namespace multi_gw_control
 
             ProcItem p = new ProcItem("Channel map to selected");
             p.Buff = new ushort[(32 + 1) / 2];   //32 registers
-            p.MbAddr = 0x7A00;
+            p.MbAddr = MBaddr.SLV_REG_CFG_MUX_CHANNELS;
             p.Th_proc = Process_slaves.Write_SELECTED_slaves;
             p.Type = Process_type.TO_SELECTED_SLAVES;
             for (int i = 0; i < 16; i++)
@@ -1547,7 +1547,7 @@ namespace multi_gw_control
                // from the list file of the last selected GW. A read at 0x106 has no Buff and does
                // not reload. With no GW selected, file_path stays null, OpenText throws, and the
                // outer catch logs it.
-               if ( res.Proc.MbAddr == 0x106 && res.Proc.Buff != null)
+               if ( res.Proc.MbAddr == MBaddr.REG_GW_IP_CFG && res.Proc.Buff != null)
                 {
                     GwLinkedList.Clear();
                     string filename = file_path;
@@ -1658,7 +1658,7 @@ namespace multi_gw_control
                 {
                     switch (readAddr)
                     {
-                        case 0x4300://lora
+                        case MBaddr.SLV_LORA_CONFIG://lora
                             // The word order matches the write: val[1]:val[0] gives rawBits and
                             // val[5]:val[4] gives Frq. LoRa_ID takes val[9] as the highest word
                             // down to val[6] as the lowest. This needs the full 0xA-register read.
@@ -1671,7 +1671,7 @@ namespace multi_gw_control
                             LoRa.IsSelected = true;
                             break;
 
-                        case 0x4C00://sys
+                        case MBaddr.SLV_SYS_CONFIG://sys
                             // This mirrors the write in butt_sys_conf_to_selecteds_Click. config
                             // is 24 bits: the low 16 come from val[0] and bits 16 to 23 from the
                             // low byte of val[1]. zLimit is the high byte of val[1], and
@@ -1697,7 +1697,7 @@ namespace multi_gw_control
                             Slv_Sys.IsSelected = true;
                             break;
 
-                        case 0x4200://analog
+                        case MBaddr.SLV_REG_CFG_ANALOGIN://analog
                             main.analogConfList.Clear();
                             int num_of_chann = 0;
                             // The channel count comes from the listed slave with the same id. If
@@ -1725,7 +1725,7 @@ namespace multi_gw_control
                             Analog.IsSelected = true;
                             break;
 
-                        case 0x4600://analog
+                        case MBaddr.SLV_REG_CFG_ANALOGIN_TOP://analog
                             main.analogConfListSlave.Clear();
                             for (int a = 0; a < 18; a++)
                             {
@@ -1738,7 +1738,7 @@ namespace multi_gw_control
                             AnalogTOP.IsSelected = true;
                             break;
 
-                        case 0x4B00:
+                        case MBaddr.SLV_REG_CFG_HV:
                             main.hvConf.K = Utils.ushortsToFloat(val[0], val[1]);
                             main.hvConf.offset = Utils.ushortsToFloat(val[2], val[3]);
                             main.hvConf.threshold = Utils.ushortsToFloat(val[4], val[5]);
@@ -1746,7 +1746,7 @@ namespace multi_gw_control
                             HV.IsSelected = true;
                             break;
 
-                        case 0x7A00:
+                        case MBaddr.SLV_REG_CFG_MUX_CHANNELS:
                             main.channelMapList.Clear();
                             for (int a = 0; a < 16; a++)
                             {
@@ -1759,7 +1759,7 @@ namespace multi_gw_control
                             main.loConf.Label_channel_device = "SSX " + wr.Slv_id + ": " + wr.Slv_mac;
                             break;
 
-                        case 0x113://holding
+                        case MBaddr.SLV_REG_HOLDING://holding
                             labelVoltage.Content = string.Format("Volt: {0} V", val[2]);
                             // Temperature comes in tenths of a degree, so 235 shows as 23.5.
                             labelTemp.Content = string.Format("Temp: {0} ºC", val[1] / 10.0f);

@@ -49,7 +49,7 @@ namespace multi_gw_control
                 it.GWledColor = resp_color = Brushes.LightGreen;
                 switch(addr)
                 {
-                    case 0x100:
+                    case MBaddr.REG_GW_CFG:
                         // Register 0 selects the mode name: 0 is DataLog and 1 is Config. Any
                         // other value throws out of range and is shown as the raw number instead.
                         string[] mode_ar = { "DataLog", "Config" };
@@ -66,15 +66,15 @@ namespace multi_gw_control
                         it.TimeOutConfigMode = reg_values[3];
                         it.N_lora_fail = reg_values[4];
                         break;
-                    case 0x1F00:
+                    case MBaddr.REG_VERSION:
                         // The version is stored as an integer tenfold, so 23 becomes "2.3" and 105
                         // becomes "10.5".
                         it.version = String.Format("{0}.{1}", reg_values[0] / 10, reg_values[0] % 10);
                         break;
-                    case 0x500:
+                    case MBaddr.REG_GW_TIME_ZONE_PRESENT:
                         it.TZ_string = Utils.UshortArrayToString(reg_values);
                         break;
-                    case 0x400:
+                    case MBaddr.REG_GW_DATE_TIME:
                         // The clock block is laid out as day, month, year, hour, minute, second.
                         // An out-of-range field, such as a clock that reads zero, is logged as a
                         // failure of this gateway.
@@ -89,14 +89,14 @@ namespace multi_gw_control
                             it.GWledColor = resp_color = Brushes.Red;
                         }
                         break;
-                    case 0x106:
+                    case MBaddr.REG_GW_IP_CFG:
                         // Each register holds two octets, low byte first. For example, 0xA8C0
                         // gives "192.168" and 0x0A01 gives "1.10", which makes 192.168.1.10.
                         it.ip = (reg_values[0] & 0x00ff).ToString() + "." + (reg_values[0] >> 8).ToString() + "." + (reg_values[1] & 0x00ff).ToString() + "." + (reg_values[1] >> 8).ToString();
                         it.mask = (reg_values[2] & 0x00ff).ToString() + "." + (reg_values[2] >> 8).ToString() + "." + (reg_values[3] & 0x00ff).ToString() + "." + (reg_values[3] >> 8).ToString();
                         it.gate = (reg_values[4] & 0x00ff).ToString() + "." + (reg_values[4] >> 8).ToString() + "." + (reg_values[5] & 0x00ff).ToString() + "." + (reg_values[5] >> 8).ToString();
                         break;
-                    case 0x700:
+                    case MBaddr.REG_GW_NTP_SERVER:
                         it.NTP_server_string = Utils.UshortArrayToString(reg_values);
                         break;
 
@@ -139,7 +139,7 @@ namespace multi_gw_control
                 // After new network settings are written, the gateway's address in the list file
                 // is updated, the settings are saved to NVM, and the gateway service is restarted.
                 // The restart runs last so that the save happens before the link goes down.
-                if (addr == 0x106)    // if write net parameters
+                if (addr == MBaddr.REG_GW_IP_CFG)    // if write net parameters
                 {
                     // The IP comes from the written buffer, not from a read-back, and uses the
                     // same low-byte-first packing as the read decoder.
@@ -177,7 +177,7 @@ namespace multi_gw_control
 
                 it.GWledColor = Brushes.Orange;
 
-                reg_values = it.MB_op.MB_read(0x5000, 1);
+                reg_values = it.MB_op.MB_read(MBaddr.N_ITEMS_CB_TABLE, 1);
 
 
                 if (reg_values != null)
@@ -468,7 +468,7 @@ namespace multi_gw_control
 
                 it.GWledColor = Brushes.Orange;
 
-                reg_values = it.MB_op.MB_read(0x5000, 1);
+                reg_values = it.MB_op.MB_read(MBaddr.N_ITEMS_CB_TABLE, 1);
             
 
                 if (reg_values != null)
@@ -543,7 +543,7 @@ namespace multi_gw_control
                 // sets reg_values to null, which stops the loop after logging the failure.
                 while (reg_values != null)
                 {
-                    reg_values = it.MB_op.MB_read(0x600, 40);
+                    reg_values = it.MB_op.MB_read(MBaddr.REG_GW_TIME_ZONE, 40);
 
                     if (reg_values != null)
                     {

@@ -49,7 +49,7 @@ namespace multi_gw_control
                 worker.ReportProgress(-1, new LogParams("sendPath " + local_dir + fileName + " : " + return_message,MsgColor));
                 return;
             }
-            regs = it.MB_op.MB_read(8704, 2, false, null, 0);
+            regs = it.MB_op.MB_read(MBaddr.OPEN_FILE, 2, false, null, 0);
             if (regs == null)
             {
                 MsgColor = Brushes.Red;
@@ -107,7 +107,7 @@ namespace multi_gw_control
                     if (i == file_size / 200)
                     {
                         if ((file_size-(i*200)) != 0)
-                            regs = it.MB_op.MB_read(8960, (ushort)((file_size-(i*200) + 1) / 2), false, null, 0);
+                            regs = it.MB_op.MB_read(MBaddr.READ_FILE_BLOCK, (ushort)((file_size-(i*200) + 1) / 2), false, null, 0);
                         else // we read the file End of File before : (file_size-(i*200)==0) 
                         {
                             tw.Close();
@@ -116,7 +116,7 @@ namespace multi_gw_control
                         }
                     }
                     else
-                        regs = it.MB_op.MB_read(8960, 100, false, null, 0);
+                        regs = it.MB_op.MB_read(MBaddr.READ_FILE_BLOCK, 100, false, null, 0);
                     if (regs == null && !break_while_flag)
                     {
                         MsgColor = Brushes.Red;

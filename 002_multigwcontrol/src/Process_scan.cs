@@ -61,7 +61,7 @@ namespace multi_gw_control
               ushort[] command0 = new ushort[] { 0x0000 };
               // Writing 0 to 0x7F03 comes before waiting for the LoRa update. The readings at
               // 0x7700 are taken only after lora_updating returns to 0.
-              result = it.MB_op.MB_write(0x7F03, command0, false, null, 0);
+              result = it.MB_op.MB_write(MBaddr.SLV_UPDATE_REG_LORA, command0, false, null, 0);
               if (result != null)
                 worker.ReportProgress(-1, new LogParams(result, Brushes.Red));
               it.wait_lora_updating();
@@ -75,7 +75,7 @@ namespace multi_gw_control
               // Register 0x7700 holds the low byte as pktSNR and the high byte as pktRSSI.
               // Register 0x7701 holds RSSI in its low byte. The bytes are cast to sbyte, so 0xF6
               // reads as -10.
-              aux = it.MB_op.MB_read(0x7700, 2, false, null, 0);
+              aux = it.MB_op.MB_read(MBaddr.SLV_REG_LORA, 2, false, null, 0);
               if (aux != null)
               {
                 cb.loConf.pktSNR = (sbyte)(aux[0] & 0xFF);
@@ -85,7 +85,7 @@ namespace multi_gw_control
               }
               else
               {
-                result = "Read GW " + it.Id + " READ FAIL!Addr: " + 0x7700;
+                result = "Read GW " + it.Id + " READ FAIL!Addr: " + MBaddr.SLV_REG_LORA;
                 worker.ReportProgress(-1, new LogParams(result, Brushes.Red));
                 it.SLVledColor = Brushes.Red;
               }

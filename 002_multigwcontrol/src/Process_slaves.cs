@@ -20,7 +20,7 @@ namespace multi_gw_control
             worker.ReportProgress(0, new LogParams($"Reading from mac_{ssx.id}: {ssx.mac}", Brushes.Blue));
 
             //// Read slave config
-            if (addrRead == 0x4200)
+            if (addrRead == MBaddr.SLV_REG_CFG_ANALOGIN)
             {
                 // Block 0x4200 holds 6 registers per analog channel (three floats of two words
                 // each), so the caller's count is replaced, e.g. 4 channels read 24 registers.
@@ -98,7 +98,7 @@ namespace multi_gw_control
                         switch (addr)
                         {
                             /// update sensor config struct
-                            case 0x4C00:
+                            case MBaddr.SLV_SYS_CONFIG:
                                 // Config is 24 bits: the low byte of word 1 supplies bits 16..23
                                 // and word 0 the low 16; the high byte of word 1 is zLimit.
                                 ssx.sysConf.config = ((UInt32)(cbMAC[1] & 0xFF) << 16) | cbMAC[0];
@@ -113,7 +113,7 @@ namespace multi_gw_control
                                 break;
 
                             /// update sensor live information
-                            case 0x0200:
+                            case MBaddr.SLV_LORA_RUN:
                                 // Each word carries two signed bytes: low byte first, high byte
                                 // second.
                                 ssx.pktSNR = (sbyte)(cbMAC[0] & 0xFF);
@@ -122,7 +122,7 @@ namespace multi_gw_control
                                 ssx.pktStrength = (sbyte)(cbMAC[1] >> 8);
                                 break;
 
-                            case 0x6000:
+                            case MBaddr.SLV_VERSION:
                                 ssx.checksum = (int)(((UInt32)(cbMAC[1] & 0xFF) << 16) | cbMAC[0]);
                                 // Version word packs major in the top 6 bits, minor in the next 4
                                 // and patch in the low 6; e.g. 0x0843 gives 2.1.3.
@@ -133,7 +133,7 @@ namespace multi_gw_control
                                 ssx.timeStamp = Utils.UshortArrayToString(cbMAC.Skip(6).Take(12).ToArray());
                                 break;
 
-                            case 0x4B00:
+                            case MBaddr.SLV_REG_CFG_HV:
                                 ssx.HV_K = Utils.ushortsToFloat(cbMAC[0], cbMAC[1]);
                                 ssx.HV_offset = Utils.ushortsToFloat(cbMAC[2], cbMAC[3]);
                                 ssx.HV_threshold = Utils.ushortsToFloat(cbMAC[4], cbMAC[5]);
@@ -203,7 +203,7 @@ namespace multi_gw_control
                 foreach (CBitem ssx in to_process_list)
                 {
                     // contruct write buffer!
-                    if (addr == 0x4200)
+                    if (addr == MBaddr.SLV_REG_CFG_ANALOGIN)
                     {
                         // Rebuilt per node because the channel count varies; each channel appends
                         // K, offset and nMean as two words each, so acL must hold at least
@@ -241,10 +241,10 @@ namespace multi_gw_control
                         {
                             // Sent only after the main write succeeded, so a node never commits
                             // settings that were not written.
-                            ushort[] singleWrite = new ushort[2] { 0xf0, 1 };
+                            ushort[] singleWrite = new ushort[2] { MBaddr.CMD_SAVE_CONFIG_NVM, 1 };
                             
                             //// addr 0x4f00 == 20224 === RS485_SVD_SACV_commands = 0xf0, CMD_SAVE_ANALOG_TO_NVM = bit0 = 1, CMD_SAVE_TO_NVM = bit1 = 2 
-                            reason = it.MB_op_bridge.MB_write(0x4F00, singleWrite, false, null, (byte)ssx.id);
+                            reason = it.MB_op_bridge.MB_write(MBaddr.SLV_CMD, singleWrite, false, null, (byte)ssx.id);
 
                             if (reason != null)
                             {
