@@ -370,14 +370,12 @@ namespace multi_gw_control
 
 			this.MB_op = new ModbusOp(ip);
 			// Two clients go to the same IP: MB_op on port 5020 and MB_op_bridge on port 5030.
-			this.MB_op.MBtcpClient = new modbusTcpClient(int.Parse("5020"));
+			this.MB_op.MBtcpClient = new modbusTcpClient(5020);
 
 			this.MB_op_bridge = new ModbusOp(ip);
-			this.MB_op_bridge.MBtcpClient = new modbusTcpClient(int.Parse("5030"));
+			this.MB_op_bridge.MBtcpClient = new modbusTcpClient(5030);
 			
 			this.cbLinkedList = new ObservableCollection<CBitem>();
-			Comparison<CBitem> comp = (s1, s2) => { return s1.id - s2.id; };
-
 			this.cbList = new List<CBitem>();
 			GWledColor = Brushes.Gray;
 			this.gwStatus = new GWstatus();
@@ -461,7 +459,6 @@ namespace multi_gw_control
 		public string getGWstatus()
 		{
 			string e = null;
-			Byte[] buff = new Byte[160];
 			if (this.MB_op != null)
 			{
 				ushort[] gwstat = null;
@@ -505,7 +502,6 @@ namespace multi_gw_control
 		public string Get_CB_table(string dirPath)
 		{
 			ushort[] gwRegs = null;
-			Byte[] buff = new Byte[16];
 			int i;
 			CBitem cb;
 			string err = null;
@@ -769,7 +765,6 @@ namespace multi_gw_control
 		public string Read_GW_SLV_holding_registers()
 		{
 			ushort[] r = null;
-			Byte[] buff = new Byte[16];
 			int i;
 			CBitem cb;
 			string err = null;

@@ -292,9 +292,8 @@ namespace multi_gw_control
                 Title = "Multi GateWay Control : " + filename;
                 GwLinkedList.Clear();
                 string filename_path = op.FileName; //<-- I need this to have the file path saved in the GW data
-                string file = op.FileName;
                 string line;
-                System.IO.StreamReader sr = System.IO.File.OpenText(file);
+                System.IO.StreamReader sr = System.IO.File.OpenText(filename_path);
                 try
                 {
                     List<string> aux_list = new List<string>();
@@ -315,7 +314,7 @@ namespace multi_gw_control
                     }
                     addToLog("File " + filename + " loaded!", Brushes.Blue);
                 }
-                finally { if (sr != null) ((IDisposable)sr).Dispose(); }
+                finally { if (sr != null) sr.Dispose(); }
                 // Everything is selected after loading, so later commands go to every loaded GW
                 // unless the selection is narrowed.
                 list_GWs.SelectAll();
@@ -695,7 +694,6 @@ namespace multi_gw_control
             p.Type = Process_type.TO_GWs;
             DateTime new_date = DateTime.Parse(RemoteDateTimePicker.Text);
 
-            UInt32 utm = (UInt32)(new_date - new DateTime(1970, 1, 1)).TotalSeconds;
             p.Buff[0] = (ushort)new_date.Day;
             p.Buff[1] = (ushort)new_date.Month;
             p.Buff[2] = (ushort)new_date.Year;
@@ -1170,16 +1168,10 @@ namespace multi_gw_control
         /// </summary>
         private void Do_work_selected_GWs(ProcItem proc )
         {
-            ushort[] value = proc.Buff;
-            ushort mbAddrUpdate = proc.MbAddr;
-            ushort n_regs = proc.N_regs;
             String worker_name = proc.Name;
-            Action<ProcItem,GWitem> th_proc = proc.Th_proc;
-            bool readback = proc.SaveNVM;
             System.ComponentModel.RunWorkerCompletedEventHandler proc_completed = proc.Completed_proc;
             try
             {
-                Byte[] arp = new Byte[8];
                 BackgroundWorker worker = proc.Worker;
 
                 // check if connected
@@ -1202,11 +1194,8 @@ namespace multi_gw_control
                 worker.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.ProgressChanged);
                 worker.WorkerReportsProgress = true;
                 worker.WorkerSupportsCancellation = true;
-                // The result is equivalent to new List<GWitem>(), created by reflection.
-                Type gw_type = Type.GetType(typeof(List<GWitem>).AssemblyQualifiedName);
-                IList<GWitem> items_gws = (IList<GWitem>)Activator.CreateInstance(gw_type);
-                Type ssx_type = Type.GetType(typeof(List<CBitem>).AssemblyQualifiedName);
-                IList<CBitem> items_ssxs = (IList<CBitem>)Activator.CreateInstance(ssx_type);
+                IList<GWitem> items_gws = new List<GWitem>();
+                IList<CBitem> items_ssxs = new List<CBitem>();
                 if (proc.Type == Process_type.TO_ALL_SLAVES)
                 {
                     proc.Total = 0;
@@ -1265,7 +1254,6 @@ namespace multi_gw_control
             try
             {
                 ushort[] val;
-                Byte[] arp = new Byte[8];
                 BackgroundWorker worker = new BackgroundWorker();
 
                 // check if connected
@@ -1551,9 +1539,8 @@ namespace multi_gw_control
                 {
                     GwLinkedList.Clear();
                     string filename = file_path;
-                    string file = file_path;
                     string line;
-                    System.IO.StreamReader sr = System.IO.File.OpenText(file);
+                    System.IO.StreamReader sr = System.IO.File.OpenText(file_path);
                     try
                     {
                         List<string> aux_list = new List<string>();
@@ -1573,7 +1560,7 @@ namespace multi_gw_control
                         filename = System.IO.Path.GetFileNameWithoutExtension(file_path);
                         addToLog("File " + filename + " loaded!", Brushes.Blue);
                     }
-                    finally { if (sr != null) ((IDisposable)sr).Dispose(); }
+                    finally { if (sr != null) sr.Dispose(); }
                 }
             }
             catch (Exception e)

@@ -18,7 +18,6 @@ namespace multi_gw_control
         public static void read_from_GW(ProcItem proc, GWitem it)
         {
             var worker     = proc.Worker;
-            var buff  = proc.Buff;
             var addr   = proc.MbAddr;
             var num_regs     = proc.N_regs;
             var name = proc.Name;
@@ -55,9 +54,9 @@ namespace multi_gw_control
                         string[] mode_ar = { "DataLog", "Config" };
                         try
                         {
-                            it.Mode = mode_ar[(int)reg_values[0]];
+                            it.Mode = mode_ar[reg_values[0]];
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             it.Mode = reg_values[0].ToString() ?? "";
                         }
@@ -117,8 +116,6 @@ namespace multi_gw_control
             var worker     = proc.Worker;
             var buff  = proc.Buff;
             var addr   = proc.MbAddr;
-            var num_regs     = proc.N_regs;
-            var name = proc.Name;
             string? ret_str = null;
             SolidColorBrush resp_color = Brushes.Green;
 
@@ -166,11 +163,6 @@ namespace multi_gw_control
 
 
             var worker = proc.Worker;
-            var buff = proc.Buff;
-            var addr = proc.MbAddr;
-            var num_regs = proc.N_regs;
-            var name = proc.Name;
-
 
             try
             {
@@ -233,11 +225,6 @@ namespace multi_gw_control
 
 
             var worker = proc.Worker;
-            var buff = proc.Buff;
-            var addr = proc.MbAddr;
-            var num_regs = proc.N_regs;
-            var name = proc.Name;
-
 
             try
             {
@@ -290,11 +277,6 @@ namespace multi_gw_control
 
 
             var worker = proc.Worker;
-            var buff = proc.Buff;
-            var addr = proc.MbAddr;
-            var num_regs = proc.N_regs;
-            var name = proc.Name;
-
 
             try
             {
@@ -348,11 +330,6 @@ namespace multi_gw_control
 
 
             var worker = proc.Worker;
-            var buff = proc.Buff;
-            var addr = proc.MbAddr;
-            var num_regs = proc.N_regs;
-            var name = proc.Name;
-
 
             try
             {
@@ -397,11 +374,6 @@ namespace multi_gw_control
 
 
             var worker = proc.Worker;
-            var buff = proc.Buff;
-            var addr = proc.MbAddr;
-            var num_regs = proc.N_regs;
-            var name = proc.Name;
-
 
             try
             {
@@ -457,11 +429,6 @@ namespace multi_gw_control
 
 
             var worker = proc.Worker;
-            var buff = proc.Buff;
-            var addr = proc.MbAddr;
-            var num_regs = proc.N_regs;
-            var name = proc.Name;
-
 
             try
             {
@@ -525,11 +492,6 @@ namespace multi_gw_control
 
 
             var worker = proc.Worker;
-            var buff = proc.Buff;
-            var addr = proc.MbAddr;
-            var num_regs = proc.N_regs;
-            var name = proc.Name;
-
 
             try
             {

@@ -17,10 +17,6 @@ namespace multi_gw_control
         public static void read_file_CBTB(ProcItem proc,GWitem it)
         {
             BackgroundWorker worker = proc.Worker;
-            ushort[] buff = proc.Buff;
-            ushort mbaddr = proc.MbAddr;
-            ushort n_regs = proc.N_regs;
-            String parName = proc.Name;
             String return_message = null;
             System.Windows.Media.SolidColorBrush MsgColor = Brushes.Green;
             UInt16[] regs = null;
@@ -30,8 +26,6 @@ namespace multi_gw_control
             string fileName2 = "";
             string local_dir = "CBTB/";
             TextWriter tw;
-
-            String File_path;
             bool break_while_flag = false;
             Byte[] buffer = new byte[200];
             char[] cbuff = new char[200];
@@ -77,7 +71,7 @@ namespace multi_gw_control
                 {
                     System.IO.Directory.CreateDirectory(old_fold);
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
                 
                 while( File.Exists(old_fold + fileName2))
                 {
@@ -90,7 +84,6 @@ namespace multi_gw_control
             
             tw = it.MB_op.CreateLocalFileToWrite(AppDomain.CurrentDomain.BaseDirectory + "DownloadFiles", file_name);
 
-            File_path = AppDomain.CurrentDomain.BaseDirectory + "DownloadFiles";
             // Chunks are 200 bytes (100 registers). A 450-byte file gives three passes: two full
             // reads and a 50-byte tail, i from 0 to 2.
             for (int i = 0; i < file_size/200+1; i++)
@@ -153,11 +146,6 @@ namespace multi_gw_control
         {
  
             BackgroundWorker worker = proc.Worker;
-            ushort[] buff = proc.Buff;
-            
-            ushort mbaddr = proc.MbAddr;
-            ushort n_regs = proc.N_regs;
-            string parName = proc.Name;
             string return_message = null;
             System.Windows.Media.SolidColorBrush MsgColor = Brushes.Green;
             string CBTB_file = AppDomain.CurrentDomain.BaseDirectory + "GWs_CBTBs\\"+it.ip_addr+ ".CBT";

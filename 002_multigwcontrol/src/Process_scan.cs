@@ -14,10 +14,6 @@ namespace multi_gw_control
     public static void Scan_slaves(ProcItem proc, GWitem it)
     {
       var worker = proc.Worker;
-      var ui_data = proc.Buff;
-      ushort mb_addr = proc.MbAddr;
-      ushort n_regs = proc.N_regs;
-      String name = proc.Name;
       String result = null;
       ushort[] aux;
       byte[] ssx_mac = new byte[8];

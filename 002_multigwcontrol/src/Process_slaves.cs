@@ -11,8 +11,6 @@ namespace multi_gw_control
         public static ushort[] Read_ONE_slave(BackgroundWorker worker, GWitem it, CBitem ssx, ushort addrUpdate, ushort addrRead, ushort n_regs, string worker_name)
         {
             string reason = null;
-            byte[] MAC = new byte[8];
-            ushort[] cbMAC = new ushort[1];
             ushort[] t_read_value = null;
 
             ssx.SLVledColor = Brushes.Orange;
@@ -49,14 +47,11 @@ namespace multi_gw_control
         public static void Read_SELECTED_slaves(ProcItem proc, GWitem it)
         {
             BackgroundWorker worker = proc.Worker;
-            ushort[] buff = proc.Buff;
             ushort addr = proc.MbAddr;
             ushort n_regs = proc.N_regs;
-            string name = proc.Name;
 
             ushort[] cbMAC = null;
             string reason = null;
-            byte[] MAC = new byte[8];
 
             try
             {
@@ -180,12 +175,9 @@ namespace multi_gw_control
             BackgroundWorker worker = proc.Worker;
             ushort[] buff = proc.Buff;
             ushort addr = proc.MbAddr;
-            ushort n_regs = proc.N_regs;
-            string name = proc.Name;
             ObservableCollection<AnalogConfItem> acL = proc.analogConfList;
 
             string reason = null;
-            byte[] MAC = new byte[8];
 
             try
             {

@@ -585,7 +585,7 @@ namespace multi_gw_control
         /// </summary>
         public static ushort[] CharArrayToUshortArray(char[] chars)
         {
-            ushort[] buffUI16 = new UInt16[(int)Math.Ceiling( (decimal)(chars.Length / 2 + chars.Length % 2))];
+            ushort[] buffUI16 = new UInt16[chars.Length / 2 + chars.Length % 2];
             ushort[] tmp = new ushort[chars.Length];
             Buffer.BlockCopy(chars, 0, tmp, 0, tmp.Length * 2);
 
@@ -623,9 +623,7 @@ namespace multi_gw_control
             var tmp = new byte[200];
             var buff = new char[200];
             char[] newLineF = new char[]{ '\n' };
-            char[] newLineF2 = new char[]{ '\r', '\n' };
             string newline_str = new string(newLineF);
-            string newline_str2 = new string(newLineF2);
             Buffer.BlockCopy(response, 0, tmp, 0, response.Length * 2);
             buff = new char[response.Length * 2];
             Array.Clear(buff, 0, buff.Length);
@@ -653,8 +651,7 @@ namespace multi_gw_control
         /// </summary>
         public static void floatToUshorts(UInt16[] u, ref ushort index, float f)
         {
-            byte[] bytes = new byte[4];
-            bytes = BitConverter.GetBytes(f);
+            byte[] bytes = BitConverter.GetBytes(f);
             u[index++] = (UInt16)(bytes[1] << 8 | (bytes[0]));
             u[index++] = (UInt16)(bytes[3] << 8 | (bytes[2]));
         }

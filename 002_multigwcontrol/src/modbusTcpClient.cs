@@ -35,15 +35,11 @@ namespace multi_gw_control
             client.SendTimeout = 1000;
             client.ReceiveTimeout = 1000;
             this.ipAddr = ipAddr;
-            var stopwatch = Stopwatch.StartNew();
             var result = client.BeginConnect(ipAddr, Port, null, null);
 
             // Waits at most 5 seconds for the connection. If it times out, an exception is thrown
             // and master keeps its old value.
             var success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
-
-            stopwatch.Stop();
-            var timePassed = stopwatch.ElapsedMilliseconds;
 
             if (!success)
             {
