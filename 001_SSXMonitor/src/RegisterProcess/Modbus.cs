@@ -50,10 +50,8 @@ namespace RegisterProcess
         public MbusReg(string name, object nValue, string Value, string strFormat, string unit)
         {
             this.name = name;
-            // The new object is overwritten at once; nValue ends up referring to the same value
-            // passed in, so a reference-type value such as BitArray or StructBits is shared with
-            // the source entry.
-            this.nValue = new object();
+            // nValue refers to the same value passed in, so a reference-type value such as
+            // BitArray or StructBits is shared with the source entry.
             this.nValue = nValue;
             this.Value = Value;
             this.strFormat = strFormat;
@@ -721,7 +719,6 @@ namespace RegisterProcess
 
             try
             {
-                ComControl io = new ComControl();
                 Type[] myTypes = { 
                         typeof(StructBits), 
                         typeof(BitDescriptor), 

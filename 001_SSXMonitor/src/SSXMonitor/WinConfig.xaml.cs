@@ -100,9 +100,8 @@ namespace SSXMonitor
             if (drvControl != null)
             {
                 Title = "Device : " + DeviceName + " SLAVE : " + Convert.ToString(drvControl.slaveID);
-                List<HldRegisters> hreg = ModbusMap;
                 Tab_Config.Items.Clear();
-                foreach (HldRegisters modreg in hreg)
+                foreach (HldRegisters modreg in ModbusMap)
                 {
                     // Only groups whose name contains "CfgReg" get a tab. The tab Name equals the
                     // group name, and Read and Send use it to find the group again.
@@ -196,7 +195,7 @@ namespace SSXMonitor
                 {
                     // For bit structures the data goes the other way: the bits are already set by
                     // the bit dialog, and the cell text is rebuilt from them as 8 or 4 hex digits.
-                    object value = null;
+                    string value = null;
 
                     if (mreg.nValue != null)
                     {
@@ -206,7 +205,7 @@ namespace SSXMonitor
                         else
                             value = wRegBits.UInt2HexStr((ushort)sb.bval);
                     }
-                    mreg.Value = (string)value;
+                    mreg.Value = value;
                 }
             }
             catch (Exception ex)

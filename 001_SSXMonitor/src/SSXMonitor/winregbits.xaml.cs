@@ -34,17 +34,14 @@ namespace SSXMonitor
 
         public string UInt2HexStr(uint val)
         {
-            // Converting to bytes and back returns the same value. The point is the fixed width:
-            // "X8" gives 8 digits, so 0x1A becomes "0000001A".
-            byte[] ba = BitConverter.GetBytes(val);
-            return BitConverter.ToUInt32(ba, 0).ToString("X8");
+            // "X8" gives a fixed width of 8 digits, so 0x1A becomes "0000001A".
+            return val.ToString("X8");
         }
 
         public string UInt2HexStr(ushort val)
         {
-            byte[] ba = BitConverter.GetBytes(val);
             // Same for 16-bit registers: 4 digits, so 0x1A becomes "001A".
-            return BitConverter.ToUInt16(ba, 0).ToString("X4");
+            return val.ToString("X4");
         }
 
 
@@ -104,7 +101,7 @@ namespace SSXMonitor
                                 }
                                 // Extracts the field as a number. Example: start bit 4, width 2,
                                 // bval 0x30 gives regval 3.
-                                regval |= (int)regbit << ii;
+                                regval |= regbit << ii;
                             }
                             else
                                 throw new ArgumentOutOfRangeException(bd.GroupName+" "+Convert.ToString(histcnt + bd.nbits));
@@ -186,8 +183,8 @@ namespace SSXMonitor
                     }
                 }
                 // Example: field value 2 at start bit 3 adds 0x10.
-                Value |= (int)bitdescNo << startpos;
-                startpos += (ushort)bit.nbits;
+                Value |= bitdescNo << startpos;
+                startpos += bit.nbits;
             }
             // Only the bits of fields with a selected entry are overwritten. The others keep their
             // device values.
@@ -207,7 +204,7 @@ namespace SSXMonitor
                 {
                     ushort val = (ushort)StBits.bval;
                     val &= (ushort)~(1 << ii);
-                    val |= (ushort)((int)Value & (1 << ii));
+                    val |= (ushort)(Value & (1 << ii));
                     StBits.bval = val;
                 }
             }
