@@ -128,10 +128,9 @@ namespace multi_gw_control
                 // Clear current collection
                 MainWindow.main.GwLinkedList.Clear();
 
-                string targetDirectory = dlg.FileName;
-                string fileIn = dlg.FileName;
+                string targetFile = dlg.FileName;
 
-                using (System.IO.StreamReader myfile = System.IO.File.OpenText(fileIn))
+                using (System.IO.StreamReader myfile = System.IO.File.OpenText(targetFile))
                 {
                     string line;
                     MainWindow.main.addToLog("File " + fileName + " loaded!", Brushes.Blue);
@@ -146,7 +145,7 @@ namespace multi_gw_control
                         {
                             // Gateway numbers are 1-based and follow the order of the lines in the
                             // file, counting only the lines that were accepted.
-                            GWitem gw = new GWitem(l[0], l[1], l[2], MainWindow.main.GwLinkedList.Count + 1, targetDirectory);
+                            GWitem gw = new GWitem(l[0], l[1], l[2], MainWindow.main.GwLinkedList.Count + 1, targetFile);
                             MainWindow.main.GwLinkedList.Add(gw);
                         }
                     }
@@ -170,16 +169,16 @@ namespace multi_gw_control
             // A file was selected?
             if (result == true)
             {
-                string targetDirectory = dlg.FileName;
+                string targetFile = dlg.FileName;
 
-                using (StreamWriter writer = File.CreateText(targetDirectory))
+                using (StreamWriter writer = File.CreateText(targetFile))
                 {
                     foreach (GWitem GW in MainWindow.main.GwLinkedList)
                     {
                         // One gateway is written per line as "ip user pass", with "\n" endings,
                         // which ReadLine accepts when the file is read back.
                         writer.Write(GW.ip_addr + " " + GW.user + " " + GW.pass + "\n");
-                        GW.GWs_list_file = targetDirectory;
+                        GW.GWs_list_file = targetFile;
                     }
                 }
             }

@@ -50,7 +50,7 @@ namespace multi_gw_control
             ushort addr = proc.MbAddr;
             ushort n_regs = proc.N_regs;
 
-            ushort[] cbMAC = null;
+            ushort[] reg_values = null;
             string reason = null;
 
             try
@@ -79,9 +79,9 @@ namespace multi_gw_control
                     worker.ReportProgress(proc.Partial++, new LogParams("read from: " + ssx.mac + ", addr: " + addr.ToString() + ", n_regs: " + n_regs.ToString(), Brushes.Orange, proc));
 
                     ////read MB! 
-                    cbMAC = it.MB_op_bridge.MB_read(addr, n_regs, false, null, (byte)ssx.id);
+                    reg_values = it.MB_op_bridge.MB_read(addr, n_regs, false, null, (byte)ssx.id);
 
-                    if (cbMAC == null)
+                    if (reg_values == null)
                     {
                         ssx.SLVledColor = Brushes.Red;
                         reason = "Read GW " + it.Id.ToString() + " READ FAIL!" + "Addr: " + addr.ToString() + ", n_regs: " + n_regs.ToString();
@@ -96,42 +96,42 @@ namespace multi_gw_control
                             case MBaddr.SLV_SYS_CONFIG:
                                 // Config is 24 bits: the low byte of word 1 supplies bits 16..23
                                 // and word 0 the low 16; the high byte of word 1 is zLimit.
-                                ssx.sysConf.config = ((UInt32)(cbMAC[1] & 0xFF) << 16) | cbMAC[0];
-                                ssx.sysConf.zLimit = (byte)(cbMAC[1] >> 8);
+                                ssx.sysConf.config = ((UInt32)(reg_values[1] & 0xFF) << 16) | reg_values[0];
+                                ssx.sysConf.zLimit = (byte)(reg_values[1] >> 8);
                                 // Words 2 and 3 form a 32-bit interval with word 3 as the high
                                 // half, e.g. {0x0010, 0x0001} gives 0x00010010.
-                                ssx.sysConf.dataLogInterval = ((UInt32)(cbMAC[3] << 16)) | cbMAC[2];
+                                ssx.sysConf.dataLogInterval = ((UInt32)(reg_values[3] << 16)) | reg_values[2];
                                 // Device type text sits in words 12 and 13, so this case needs at
                                 // least 14 registers; a shorter read throws and the catch ends the
                                 // whole loop.
-                                ssx.sysConf.deviceTypeStr = Utils.UshortArrayToString(cbMAC.Skip(12).Take(2).ToArray());
+                                ssx.sysConf.deviceTypeStr = Utils.UshortArrayToString(reg_values.Skip(12).Take(2).ToArray());
                                 break;
 
                             /// update sensor live information
                             case MBaddr.SLV_LORA_RUN:
                                 // Each word carries two signed bytes: low byte first, high byte
                                 // second.
-                                ssx.pktSNR = (sbyte)(cbMAC[0] & 0xFF);
-                                ssx.pktRSSI = (sbyte)(cbMAC[0] >> 8);
-                                ssx.RSSI = (sbyte)(cbMAC[1] & 0xFF);
-                                ssx.pktStrength = (sbyte)(cbMAC[1] >> 8);
+                                ssx.pktSNR = (sbyte)(reg_values[0] & 0xFF);
+                                ssx.pktRSSI = (sbyte)(reg_values[0] >> 8);
+                                ssx.RSSI = (sbyte)(reg_values[1] & 0xFF);
+                                ssx.pktStrength = (sbyte)(reg_values[1] >> 8);
                                 break;
 
                             case MBaddr.SLV_VERSION:
-                                ssx.checksum = (int)(((UInt32)(cbMAC[1] & 0xFF) << 16) | cbMAC[0]);
+                                ssx.checksum = (int)(((UInt32)(reg_values[1] & 0xFF) << 16) | reg_values[0]);
                                 // Version word packs major in the top 6 bits, minor in the next 4
                                 // and patch in the low 6; e.g. 0x0843 gives 2.1.3.
-                                ssx.version = (cbMAC[4] >> 10).ToString() + '.' + ((cbMAC[4] & 0x3FF) >> 6).ToString() + '.' + (cbMAC[4] & 0x3F).ToString();
-                                ssx.pcbRev = (char)(cbMAC[5] & 0xFF) + ((char)(cbMAC[5] >> 8)).ToString();
+                                ssx.version = (reg_values[4] >> 10).ToString() + '.' + ((reg_values[4] & 0x3FF) >> 6).ToString() + '.' + (reg_values[4] & 0x3F).ToString();
+                                ssx.pcbRev = (char)(reg_values[5] & 0xFF) + ((char)(reg_values[5] >> 8)).ToString();
                                 // Timestamp text spans words 6..17, so at least 18 registers must
                                 // be read at this address.
-                                ssx.timeStamp = Utils.UshortArrayToString(cbMAC.Skip(6).Take(12).ToArray());
+                                ssx.timeStamp = Utils.UshortArrayToString(reg_values.Skip(6).Take(12).ToArray());
                                 break;
 
                             case MBaddr.SLV_REG_CFG_HV:
-                                ssx.HV_K = Utils.ushortsToFloat(cbMAC[0], cbMAC[1]);
-                                ssx.HV_offset = Utils.ushortsToFloat(cbMAC[2], cbMAC[3]);
-                                ssx.HV_threshold = Utils.ushortsToFloat(cbMAC[4], cbMAC[5]);
+                                ssx.HV_K = Utils.ushortsToFloat(reg_values[0], reg_values[1]);
+                                ssx.HV_offset = Utils.ushortsToFloat(reg_values[2], reg_values[3]);
+                                ssx.HV_threshold = Utils.ushortsToFloat(reg_values[4], reg_values[5]);
                                 break;
                             // Unknown addresses are still read and the node shown green; only the
                             // decoding is skipped.

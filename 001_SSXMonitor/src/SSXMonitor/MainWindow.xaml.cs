@@ -252,16 +252,16 @@ namespace SSXMonitor
 				bool start_ok=false;
 					if (s_bttn.Name == "Btn_OpenPort" && (cbBox_SerialPort.SelectedIndex >= 0))
 					{
-						int tmp = cbBox_Parity.SelectedIndex;
-						int tmp1 = cbBox_StopBits.SelectedIndex;
+						int parity_index = cbBox_Parity.SelectedIndex;
+						int stopbits_index = cbBox_StopBits.SelectedIndex;
 
 						// An index outside the lists, including -1 for no selection, falls back to
 						// Parity None and StopBits One; the serial port rejects StopBits None.
-						if(tmp<0 || tmp>4)
-							tmp = 0; 
-						if (tmp1 < 1 || tmp1 > 3)
-							tmp1 = 1; 
-						ComPort = new SerialPort(cbBox_SerialPort.Text, Convert.ToInt32(cbBox_BaudRate.Text), (Parity)tmp, 8, (StopBits)tmp1)
+						if(parity_index<0 || parity_index>4)
+							parity_index = 0; 
+						if (stopbits_index < 1 || stopbits_index > 3)
+							stopbits_index = 1; 
+						ComPort = new SerialPort(cbBox_SerialPort.Text, Convert.ToInt32(cbBox_BaudRate.Text), (Parity)parity_index, 8, (StopBits)stopbits_index)
 						{
 							ReadTimeout = 1000,
 							WriteTimeout = 2000
