@@ -468,9 +468,9 @@ namespace multi_gw_control
 					// Status flags are ORed in, so a modified flag set once stays set across later
 					// polls until other code clears it; a poll where the bit is 0 does not reset
 					// it.
-					gwStatus.CBT_modified |= ((gwstat[0] & 0x0010) != 0) ? true : false;
-					gwStatus.CBCONF_modified |= ((gwstat[0] & 0x0020) != 0) ? true : false;
-					gwStatus.LST_modified |= ((gwstat[0] & 0x0040) != 0) ? true : false;
+					gwStatus.CBT_modified |= (gwstat[0] & 0x0010) != 0;
+					gwStatus.CBCONF_modified |= (gwstat[0] & 0x0020) != 0;
+					gwStatus.LST_modified |= (gwstat[0] & 0x0040) != 0;
 					// Word 0 packs several fields: bits 0-3 lora_updating, bits 4-6 modified
 					// flags, bits 7-10 GW_status, bits 11-13 SNTP_status. Example: 0x0891 gives
 					// lora_updating 1, CBT_modified set, GW_status 1, SNTP_status 1.

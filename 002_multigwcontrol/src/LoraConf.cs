@@ -272,7 +272,7 @@ namespace multi_gw_control
           LowDataRateOpt_value = value;
           // Bit 0. Convert.ToUInt32 of a bool gives 0 or 1, so only this bit can change.
           rawBits_value &= ~1U;
-          rawBits_value |= Convert.ToUInt32((bool)value);
+          rawBits_value |= Convert.ToUInt32(value);
           OnPropertyChanged("rawBits");
           OnPropertyChanged("LowDataRateOpt");
         }

@@ -29,7 +29,7 @@ namespace multi_gw_control
             // The default nValue is an empty string, which matches none of the known types. A
             // block containing such an entry counts zero registers for it, and stops the load or
             // save loop when that entry is reached.
-            nValue = null; nValue = "";
+            nValue = "";
             Value = "";
             strFormat = "";
             unit = "";
@@ -38,7 +38,6 @@ namespace multi_gw_control
         public MbusReg(string _name, object _nValue, string _Value, string _strFormat, string _unit)
         {
             name = _name;
-            nValue = new object();
             nValue = _nValue;
             Value = _Value;
             strFormat = _strFormat;
@@ -515,11 +514,6 @@ namespace multi_gw_control
             bool read = false;
             try
             {
-
-                ComControl DeviceScheme = new ComControl();
-
-
-
                 Type[] types = {
                 typeof(StructBits),
                 typeof(BitDescriptor),
